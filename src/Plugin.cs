@@ -15,7 +15,7 @@ namespace BiomePicker
     /// config exist before the custom biomes register; the game still starts without them.
     /// </summary>
     [BepInDependency("Syrara.LostCity", flags: BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("meldevex.SakuraSanctuary", flags: BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency("mirts.SakuraSanctuary", flags: BepInDependency.DependencyFlags.SoftDependency)]
     [BepInPlugin(Id, "BiomePicker", "0.2.1")]
     public class Plugin : BaseUnityPlugin
     {

@@ -1,4 +1,3 @@
-using BiomePicker.Encounter;
 using HarmonyLib;
 using System;
 using System.Collections.Generic;
@@ -25,7 +24,7 @@ internal static class Stack
 
         private readonly GameObject _stand = new GameObject("BiomePicker ground probe");
 
-        public GroundProbe(IEnumerable<Collider> colliders, Vector3 at, float reach, Vector3 shift = default(Vector3))
+        public GroundProbe(IEnumerable<Collider> colliders, Vector3 at, float reach = 15f, Vector3 shift = default(Vector3))
         {
             foreach (Collider collider in colliders)
             {
@@ -106,7 +105,7 @@ internal static class Stack
             return result;
         }
 
-        public float? Nearest(Vector3 at, float max)
+        public float? Nearest(Vector3 at, float max = 50f)
         {
             float? result = null;
             // This casts along the 26 grid directions only, so the result is the nearest hit along

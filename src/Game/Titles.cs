@@ -1,4 +1,3 @@
-using BiomePicker.Shared;
 using HarmonyLib;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,4 +1,3 @@
-using BiomePicker.Shared;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
