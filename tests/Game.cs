@@ -20,5 +20,18 @@ internal static class Game
 
     public static string Do(string command) => Session.Do(command);
 
+    public static void ToTitle()
+    {
+        _ = Session;
+        GameStandIn.ToTitle();
+        Do("wait 1");
+    }
+
+    public static void ToAirport()
+    {
+        ToTitle();
+        Do("solo");
+    }
+
     public static string Log => File.ReadAllText(Path.Combine(Session.Folder, "BepInEx", "LogOutput.log"));
 }

@@ -14,6 +14,8 @@ public sealed class Session
 {
     // Frames are simulated: ten minutes of game time is plenty for any one command.
     private const int MaxFrames = 18000;
+    // Two seconds at least, so a command's own short effects (a campfire switch's fade) play out.
+    private const int MinFrames = 60;
 
     public string Folder { get; }
 
@@ -82,6 +84,6 @@ public sealed class Session
     {
         int n = 0;
         do { Engine.Frame(); n++; }
-        while ((n < 10 || !Engine.Idle || LoadingScreenHandler.loading) && n < MaxFrames && !Engine.QuitRequested);
+        while ((n < MinFrames || !Engine.Idle || LoadingScreenHandler.loading) && n < MaxFrames && !Engine.QuitRequested);
     }
 }

@@ -187,6 +187,40 @@ internal sealed class RunDirector : MonoBehaviour
     [HarmonyPatch(typeof(Campfire), "Light_Rpc")]
     private static void AfterLight() => _lighting = null;
 
+    /// <summary>
+    /// The vanilla campfire patch: the segment advance a lit campfire makes continues the run's
+    /// route, once per campfire; past the last round the game's own handling runs.
+    /// </summary>
+    [HarmonyPrefix]
+    [HarmonyPatch(typeof(MapHandler), nameof(MapHandler.GoToNextSegment))]
+    private static bool CampfireAdvance(MapHandler __instance)
+    {
+        if (!Active || _lighting == null || Current + 1 >= RoundTable.Rounds.Count)
+            return true;
+        // A campfire lit twice moves the run on once.
+        if (!AdvancedFrom.Add(_lighting))
+            return false;
+        Round left = RoundTable.Rounds[Current];
+        Round r = RoundTable.Rounds[++Current];
+        left.Custom?.Leave(left);
+        RoundTable.Install(r, true);
+        Titles.Assign(r);
+        // The game's own step opens currentSegment + 1: the round's slot, the same slot again too.
+        SegmentIndex(__instance) = r.Slot - 1;
+        Instance.StartCoroutine(Instance.Dissolve(r));
+        return true;
+    }
+
+    private const float FadeSeconds = 0.5f;
+
+    /// <summary>The switch dissolves through black instead of a hard cut.</summary>
+    private IEnumerator Dissolve(Round r)
+    {
+        yield return UI.Fade.To(1f, FadeSeconds);
+        yield return AfterAdvance(r);
+        yield return UI.Fade.To(0f, FadeSeconds);
+    }
+
     private IEnumerator AfterAdvance(Round r)
     {
         // The new round's geometry is live once its content object activates - wait for it.

@@ -134,6 +134,15 @@ internal static class Stack
             return result;
         }
 
+        /// <summary>Hands the clones over to `holder`, so they outlive the probe.</summary>
+        public void MoveInto(Transform holder)
+        {
+            foreach (Transform clone in _stand.transform.Cast<Transform>().ToList())
+            {
+                clone.SetParent(holder, worldPositionStays: true);
+            }
+        }
+
         public void Dispose()
         {
             UnityEngine.Object.DestroyImmediate(_stand);

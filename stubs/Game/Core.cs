@@ -57,13 +57,13 @@ public static class GameHandler
 // Islands come in bundles of 32; a level's bundle must be loaded before its scene.
 public class MapBundleService
 {
-    public class BundleLoad { public int Bundle; public bool Loading; }
+    public class BundleLoad { public bool Loading; }
     public readonly HashSet<int> Loaded = new();
     public BundleLoad LoadBundlesNearestIndex(int level)
     {
         var b = level / 32;
         Loaded.Add(b);
-        return new BundleLoad { Bundle = b, Loading = false };
+        return new BundleLoad { Loading = false };
     }
 }
 

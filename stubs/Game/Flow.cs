@@ -16,7 +16,6 @@ public class LoadingScreen : MonoBehaviour
 public class LoadingScreenHandler : RetrievableResourceSingleton<LoadingScreenHandler>
 {
     public static bool loading;
-    public static event Action Finished;
 
     public void Load(LoadingScreen.LoadingScreenType type, Action onLoaded, params IEnumerator[] processes)
     {
@@ -35,7 +34,6 @@ public class LoadingScreenHandler : RetrievableResourceSingleton<LoadingScreenHa
         }
         finally { loading = false; }
         onLoaded?.Invoke();
-        Finished?.Invoke();
     }
 
     // Loads a scene as the one open scene: its bundle first for an island, then the scene.

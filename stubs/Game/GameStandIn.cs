@@ -102,9 +102,11 @@ public static class GameStandIn
             if (mp != null)
                 sb.Append("; titles ").Append(string.Join(" > ", mp.progressPoints.Select(p => p.localizedTitle + (p.Reached ? "*" : ""))))
                   .Append("; shown ").Append(string.Join(", ", mp.shownTitles));
-            sb.Append("; active ").Append(string.Join(", ", mh.GetComponentsInChildren<Biome>(true)
-                .SelectMany(b => b.transform.Cast<Transform>()).Where(t => t.name.EndsWith("_Segment") && t.gameObject.activeInHierarchy)
-                .Select(t => t.name)));
+            // the parts switched on: every unit's segment objects and whatever the map's segments hold
+            var parts = mh.GetComponentsInChildren<Biome>(true).SelectMany(b => b.transform.Cast<Transform>())
+                .Where(t => t.name.EndsWith("_Segment")).Select(t => t.gameObject)
+                .Concat(mh.segments.Select(s => s._segmentParent)).Where(g => g != null && g.activeInHierarchy).Distinct();
+            sb.Append("; active ").Append(string.Join(", ", parts.Select(g => g.name)));
         }
         var me = Character.localCharacter;
         if (me != null) sb.Append("; scout at ").Append(me.Center.ToString("F1"));

@@ -103,7 +103,12 @@ public static class IslandBuilder
     private static Transform Summit(Transform content)
     {
         var top = Go("Peak", content, new Vector3(0f, Y(5), Z(5) - 10f));
-        top.AddComponent<PeakHandler>();
+        var ph = top.AddComponent<PeakHandler>();
+        ph.peakSequence = Go("PeakSequence", top.transform, top.transform.position + Vector3.up * 30f);
+        ph.peakSequence.AddComponent<PeakSequence>();
+        ph.peakSequence.SetActive(false);
+        ph.endCutscene = Go("EndCutscene", top.transform, top.transform.position);
+        ph.endCutscene.SetActive(false);
         var statue = Go("ScoutStatue", top.transform, top.transform.position + Vector3.forward * 5f);
         View(statue);
         statue.AddComponent<Peak.ScoutStatue>().scoutsHonorPrefab = ItemDatabase.Find("ScoutsHonor").gameObject;
@@ -271,7 +276,9 @@ public static class IslandBuilder
         gui.boardingPass = Go("BoardingPass", gui.transform, Vector3.zero).AddComponent<BoardingPass>();
         gui.boardingPass.ascentTitle = Go("AscentTitle", gui.boardingPass.transform, Vector3.zero).AddComponent<TMPro.TextMeshProUGUI>();
         gui.heroText = Go("HeroText", gui.transform, Vector3.zero).AddComponent<TMPro.TextMeshProUGUI>();
-        new GameObject("MainCamera").AddComponent<MainCamera>();
+        var cam = new GameObject("MainCamera") { tag = "MainCamera" };
+        cam.AddComponent<Camera>();
+        cam.AddComponent<MainCamera>();
     }
 }
 

@@ -311,6 +311,7 @@ public class PeakSequence : MonoBehaviour
         {
             ropeInstance = new GameObject("HelicopterRope");
             ropeInstance.transform.SetParent(transform, false);
+            ropeInstance.transform.position = transform.position + Vector3.down * 25f;
         }
         var me = Character.localCharacter;
         if (ropeInstance != null && _since > 6f && me != null && !me.data.dead

@@ -138,15 +138,17 @@ namespace LostCity.Game
     /// <summary>The warp between floors: a scout fallen well below the city is put back on its camp.</summary>
     public class HostWarp : MonoBehaviour
     {
-        const float FallBelow = 30f;
+        const float FallBelow = 30f, Footprint = 400f;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void Update()
         {
             var city = CityRuntime.Current;
             var me = Character.localCharacter;
-            if (city == null || city.Root == null || me == null || me.data.dead) return;
-            if (me.Center.y > city.Root.transform.position.y - FallBelow) return;
+            if (city == null || city.Root == null || !city.Root.activeInHierarchy || me == null || me.data.dead) return;
+            // only a scout that fell out of the city, below its footprint
+            var at = city.Root.transform.position;
+            if (me.Center.y > at.y - FallBelow || new Vector2(me.Center.x - at.x, me.Center.z - at.z).magnitude > Footprint) return;
             var camp = city.Root.transform.Find("Camp");
             var to = (camp != null ? camp.position : city.Root.transform.position) + Vector3.up * 2f;
             var from = me.Center;

@@ -1,7 +1,5 @@
-// Stand-in for the Lost City plug-in (Syrara.LostCity): its BepInEx entry point, which names a
-// plug-in it conflicts with and wires its scene hook, warp and fog pace.
+// Stand-in for the Lost City plug-in (Syrara.LostCity): its BepInEx entry point, which wires its scene hook, warp and fog pace.
 using BepInEx;
-using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using LostCity.Game;
@@ -12,6 +10,7 @@ namespace LostCity
     [BepInPlugin("Syrara.LostCity", "Lost City", "1.0.0")]
     public class Plugin : BaseUnityPlugin
     {
+        // Set by a plug-in that takes the island over (BiomePicker sets it around its runs' loads).
         public static string ConflictingPlugin;
         internal static ManualLogSource Log;
         internal static ConfigEntry<int> Floors;
@@ -20,13 +19,10 @@ namespace LostCity
         {
             Log = Logger;
             Floors = Config.Bind("City", "Floors", 3, "Floors of a new city (the host's value counts in a lobby).");
-            // Lost City cannot share an island with BiomePicker's runs.
-            if (Chainloader.PluginInfos.TryGetValue("Syrara.BiomePicker", out var other))
-                ConflictingPlugin = other.Metadata.Name;
             SceneManager.sceneLoaded += CityRuntime.OnSceneLoaded;
             gameObject.AddComponent<HostWarp>();
             gameObject.AddComponent<FogPace>();
-            Log.LogInfo("Lost City loaded" + (ConflictingPlugin != null ? $" (conflicts with {ConflictingPlugin})" : ""));
+            Log.LogInfo("Lost City loaded");
         }
     }
 }

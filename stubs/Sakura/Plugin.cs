@@ -1,7 +1,6 @@
 // Stand-in for the Sakura Sanctuary plug-in (mirts.SakuraSanctuary): its BepInEx entry point,
-// which names a plug-in it conflicts with and wires its scene hook and warp.
+// which wires its scene hook and warp.
 using BepInEx;
-using BepInEx.Bootstrap;
 using BepInEx.Logging;
 using SakuraSanctuary.Game;
 using UnityEngine.SceneManagement;
@@ -11,17 +10,16 @@ namespace SakuraSanctuary
     [BepInPlugin("mirts.SakuraSanctuary", "Sakura Sanctuary", "1.0.0")]
     public class Plugin : BaseUnityPlugin
     {
+        // Set by a plug-in that takes the island over (BiomePicker sets it around its runs' loads).
         public static string ConflictingPlugin;
         internal static ManualLogSource Log;
 
         private void Awake()
         {
             Log = Logger;
-            if (Chainloader.PluginInfos.TryGetValue("Syrara.BiomePicker", out var other))
-                ConflictingPlugin = other.Metadata.Name;
             SceneManager.sceneLoaded += SanctuaryRuntime.OnSceneLoaded;
             gameObject.AddComponent<HostWarp>();
-            Log.LogInfo("Sakura Sanctuary loaded" + (ConflictingPlugin != null ? $" (conflicts with {ConflictingPlugin})" : ""));
+            Log.LogInfo("Sakura Sanctuary loaded");
         }
     }
 }

@@ -112,14 +112,16 @@ namespace SakuraSanctuary.Game
     /// <summary>The host's warp: a scout fallen well below the sanctuary is put back at its gate.</summary>
     public class HostWarp : MonoBehaviour
     {
-        const float FallBelow = 30f;
+        const float FallBelow = 30f, Footprint = 400f;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void Update()
         {
             var me = Character.localCharacter;
-            if (SanctuaryRuntime.World == null || !PhotonNetwork.IsMasterClient || me == null || me.data.dead) return;
-            if (me.Center.y > SanctuaryRuntime.Gate.y - FallBelow) return;
+            if (SanctuaryRuntime.World == null || !SanctuaryRuntime.World.activeInHierarchy || !PhotonNetwork.IsMasterClient || me == null || me.data.dead) return;
+            // only a scout that fell out of the sanctuary, below its gate
+            var gate = SanctuaryRuntime.Gate;
+            if (me.Center.y > gate.y - FallBelow || new Vector2(me.Center.x - gate.x, me.Center.z - gate.z).magnitude > Footprint) return;
             var to = SanctuaryRuntime.Gate + Vector3.up * 2f;
             var from = me.Center;
             me.photonView.RPC("WarpPlayerRPC", RpcTarget.All, to, false);

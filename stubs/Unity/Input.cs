@@ -49,19 +49,12 @@ namespace UnityEngine.InputSystem
 
 namespace UnityEngine.InputSystem.Controls
 {
-    public class ButtonControl
+    public sealed class KeyControl
     {
-        private protected readonly Keyboard _kb;
-        private protected readonly Key _key;
-        private protected ButtonControl(Keyboard kb, Key key) { _kb = kb; _key = key; }
+        private readonly Keyboard _kb;
+        private readonly Key _key;
+        internal KeyControl(Keyboard kb, Key key) { _kb = kb; _key = key; }
         public bool isPressed => _kb._down.Contains(_key);
         public bool wasPressedThisFrame => _kb._down.Contains(_key) && !_kb._before.Contains(_key);
-        public bool wasReleasedThisFrame => !_kb._down.Contains(_key) && _kb._before.Contains(_key);
-    }
-
-    public sealed class KeyControl : ButtonControl
-    {
-        internal KeyControl(Keyboard kb, Key key) : base(kb, key) { }
-        public Key keyCode => _key;
     }
 }

@@ -20,6 +20,8 @@ namespace UnityEngine
         {
             Application.dataPath = dataPath;
             Application.persistentDataPath = persistentDataPath;
+            // Unity's persistent data folder always exists
+            if (!string.IsNullOrEmpty(persistentDataPath)) System.IO.Directory.CreateDirectory(persistentDataPath);
             Time.Reset();
         }
 
@@ -29,6 +31,7 @@ namespace UnityEngine
             InputSystem.Keyboard.BeginFrame();
             SceneManager.Advance();
             Life.RunStarts();
+            Life.Compact();
             Life.Broadcast("FixedUpdate");
             Life.Broadcast("Update");
             Coroutine.RunAll(false);
@@ -112,14 +115,13 @@ namespace UnityEngine
             if (on && !b._on)
             {
                 b._on = true;
-                s_on.Add(b);
+                if (!b._listed) { b._listed = true; s_on.Add(b); }
                 if (!b._started && !b._startQueued) { b._startQueued = true; s_startQueue.Add(b); }
                 Call(b, "OnEnable");
             }
             else if (!on && b._on)
             {
                 b._on = false;
-                s_on.Remove(b);
                 Call(b, "OnDisable");
             }
             // Unity stops a behaviour's coroutines when its object goes off (not when it is disabled)
@@ -140,6 +142,13 @@ namespace UnityEngine
                     if (Call(b, "Start") is IEnumerator routine && b._go.activeInHierarchy) Coroutine.Start(b, routine);
                 }
             }
+        }
+
+        // switched-off behaviours stay listed until here, so switching many off costs little
+        internal static void Compact()
+        {
+            foreach (var b in s_on) if (!b._on || b._dead) b._listed = false;
+            s_on.RemoveAll(b => !b._listed);
         }
 
         internal static void Broadcast(string method)
@@ -201,7 +210,6 @@ namespace UnityEngine
             b.StopAllCoroutines();
             if (!b._on) return;
             b._on = false;
-            s_on.Remove(b);
             Call(b, "OnDisable");
         }
 
@@ -360,7 +368,6 @@ namespace UnityEngine
 
         public static string dataPath { get; internal set; } = "";
         public static string persistentDataPath { get; internal set; } = "";
-        public static bool isPlaying => true;
         public static void Quit() => s_quit = true;
 
         internal static void Log(string message, string stack, LogType type)
@@ -395,9 +402,5 @@ namespace UnityEngine.Profiling
 namespace UnityEngine.LowLevel
 {
     // the namespace src imports; one node of the player loop
-    public struct PlayerLoopSystem
-    {
-        public Type type;
-        public PlayerLoopSystem[] subSystemList;
-    }
+    public struct PlayerLoopSystem { }
 }

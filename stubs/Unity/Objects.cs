@@ -79,12 +79,10 @@ namespace UnityEngine
         }
 
         public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Clone(original, null, false, null);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Cloner.Clone(original, parent, false, null);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object =>
             (T)Cloner.Clone(original, parent, worldPositionStays, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
             (T)Cloner.Clone(original, null, false, (position, rotation));
-        public static Object Instantiate(Object original) => Cloner.Clone(original, null, false, null);
 
         // objects of loaded scenes (and run-time objects that are no assets), oldest first
         internal static IEnumerable<T> Found<T>(bool inactive)
@@ -137,7 +135,7 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour
     {
-        [NonSerialized] internal bool _awoken, _on, _started, _startQueued;
+        [NonSerialized] internal bool _awoken, _on, _started, _startQueued, _listed;
 
         public Coroutine StartCoroutine(IEnumerator routine)
         {
@@ -230,6 +228,7 @@ namespace UnityEngine
                 else if (GetComponent(r.m_Type0) == null) AddComponent(r.m_Type0);
             }
             if (componentType == typeof(RectTransform)) { transform.MakeRect(); return transform; }
+            if (componentType == typeof(Transform)) return transform;
             var c = (Component)Activator.CreateInstance(componentType, true);
             Attach(c);
             if (c is MonoBehaviour mb) Life.SyncOne(mb);

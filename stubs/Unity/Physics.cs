@@ -152,7 +152,7 @@ namespace UnityEngine
         private static IEnumerable<Collider> Candidates(int layerMask, QueryTriggerInteraction q)
         {
             bool triggers = q == QueryTriggerInteraction.Collide || q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers;
-            return s_colliders.Where(c => !c._dead && c.enabled && (triggers || !c.isTrigger)
+            return s_colliders.Where(c => !c._dead && c.enabled && (triggers || !c.isTrigger) && !(c is MeshCollider m && m.sharedMesh == null)
                 && ((1 << c.gameObject.layer) & layerMask) != 0 && c.gameObject.activeInHierarchy);
         }
 

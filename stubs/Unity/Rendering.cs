@@ -13,29 +13,12 @@ namespace UnityEngine
         [SerializeField] private bool m_Enabled = true;
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
         public Material[] sharedMaterials = new Material[0];
-        public Material sharedMaterial
-        {
-            get => sharedMaterials.Length > 0 ? sharedMaterials[0] : null;
-            set => sharedMaterials = new[] { value };
-        }
-        // the box around what it draws in its own space: the MeshFilter's mesh, else localBounds
+        // the box around what it draws, in its own space
         public Bounds localBounds;
-        public Bounds bounds
-        {
-            get
-            {
-                var mf = GetComponent<MeshFilter>();
-                return Physics.WorldBox(transform.localToWorldMatrix, mf != null && mf.sharedMesh != null ? mf.sharedMesh.bounds : localBounds);
-            }
-        }
+        public Bounds bounds => Physics.WorldBox(transform.localToWorldMatrix, localBounds);
     }
 
     public sealed class MeshRenderer : Renderer { }
-
-    public sealed class MeshFilter : Component
-    {
-        public Mesh sharedMesh;
-    }
 
     public sealed class Shader : Object
     {
@@ -57,18 +40,12 @@ namespace UnityEngine
         }
 
         public static void SetGlobalFloat(string name, float value) => s_floats[PropertyToID(name)] = value;
-        public static void SetGlobalFloat(int nameID, float value) => s_floats[nameID] = value;
-        public static float GetGlobalFloat(string name) => GetGlobalFloat(PropertyToID(name));
-        public static float GetGlobalFloat(int nameID) => s_floats.TryGetValue(nameID, out var v) ? v : 0f;
+        public static float GetGlobalFloat(string name) => s_floats.TryGetValue(PropertyToID(name), out var v) ? v : 0f;
         // colours and vectors share one store, as on the GPU
         public static void SetGlobalVector(string name, Vector4 value) => s_vectors[PropertyToID(name)] = value;
-        public static void SetGlobalVector(int nameID, Vector4 value) => s_vectors[nameID] = value;
-        public static Vector4 GetGlobalVector(string name) => GetGlobalVector(PropertyToID(name));
-        public static Vector4 GetGlobalVector(int nameID) => s_vectors.TryGetValue(nameID, out var v) ? v : default;
+        public static Vector4 GetGlobalVector(string name) => s_vectors.TryGetValue(PropertyToID(name), out var v) ? v : default;
         public static void SetGlobalColor(string name, Color value) => SetGlobalVector(name, value);
-        public static void SetGlobalColor(int nameID, Color value) => SetGlobalVector(nameID, value);
         public static Color GetGlobalColor(string name) => GetGlobalVector(name);
-        public static Color GetGlobalColor(int nameID) => GetGlobalVector(nameID);
     }
 
     public class Material : Object
@@ -88,17 +65,10 @@ namespace UnityEngine
             _keywords.UnionWith(source._keywords);
         }
 
-        public void SetFloat(string name, float value) => _floats[Shader.PropertyToID(name)] = value;
         public void SetFloat(int nameID, float value) => _floats[nameID] = value;
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
         public float GetFloat(int nameID) => _floats.TryGetValue(nameID, out var v) ? v : 0f;
-        public void SetColor(string name, Color value) => _colors[Shader.PropertyToID(name)] = value;
         public void SetColor(int nameID, Color value) => _colors[nameID] = value;
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
-        public Color GetColor(int nameID) => _colors.TryGetValue(nameID, out var v) ? v : default;
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
     }
 
     public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
@@ -113,12 +83,7 @@ namespace UnityEngine
     public sealed class RenderTexture : Texture
     {
         public static RenderTexture active { get; set; }
-        public RenderTextureFormat format { get; }
-        public int depth { get; }
-        public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
-        {
-            this.width = width; this.height = height; this.depth = depth; this.format = format;
-        }
+        public RenderTexture(int width, int height, int depth, RenderTextureFormat format) { this.width = width; this.height = height; }
         public void Release() { }
     }
 
@@ -138,7 +103,6 @@ namespace UnityEngine
         private Color32[] _px;
         public TextureFormat format { get; }
 
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             this.width = width; this.height = height; format = textureFormat;
@@ -149,7 +113,6 @@ namespace UnityEngine
 
         public Color32[] GetPixels32() => (Color32[])_px.Clone();
         public void SetPixels32(Color32[] colors) => Array.Copy(colors, _px, Math.Min(colors.Length, _px.Length));
-        public Color[] GetPixels() => GetPixels(0, 0, width, height);
         public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
         {
             var c = new Color[blockWidth * blockHeight];
@@ -308,12 +271,10 @@ namespace UnityEngine
     public sealed class AudioSource : Behaviour
     {
         public AudioClip clip;
-        public float volume = 1f, spatialBlend, maxDistance = 500f;
-        public bool loop;
+        public float spatialBlend, maxDistance = 500f;
         [NonSerialized] private bool _playing;
         public bool isPlaying => _playing && clip != null && isActiveAndEnabled;
         public void Play() => _playing = true;
-        public void Stop() => _playing = false;
     }
 
     public sealed class AudioReverbZone : Behaviour

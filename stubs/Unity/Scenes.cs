@@ -12,7 +12,6 @@ namespace UnityEngine
     {
         public bool isDone { get; internal set; }
         public float progress { get; internal set; }
-        public bool allowSceneActivation { get; set; } = true;
         internal void Finish() { progress = 1f; isDone = true; }
     }
 
@@ -38,8 +37,6 @@ namespace UnityEngine.SceneManagement
         internal Scene(SceneData d) { _d = d; }
         public string name => _d?.name;
         public int handle => _d?.handle ?? 0;
-        public bool isLoaded => _d != null && _d.loaded;
-        public int rootCount => _d?.roots.Count(Object.Alive) ?? 0;
         public bool IsValid() => _d != null && _d.loaded;
         public GameObject[] GetRootGameObjects() => _d?.roots.Where(Object.Alive).ToArray() ?? new GameObject[0];
         public static bool operator ==(Scene a, Scene b) => a._d == b._d;
@@ -71,7 +68,6 @@ namespace UnityEngine.SceneManagement
 
         public static int sceneCount => s_loaded.Count;
         public static Scene GetActiveScene() => new Scene(s_active);
-        public static Scene GetSceneAt(int index) => new Scene(s_loaded[index]);
 
         public static void LoadScene(string sceneName, LoadSceneMode mode = LoadSceneMode.Single) => Queue(sceneName, mode, 1);
         public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode = LoadSceneMode.Single) => Queue(sceneName, mode, 4);
@@ -112,7 +108,6 @@ namespace UnityEngine.SceneManagement
             if (s_ops.Count == 0) return;
             var o = s_ops[0];
             if (++o.frames < o.needs) { o.op.progress = Mathf.Min(0.9f, 0.9f * o.frames / (o.needs - 1)); return; }
-            if (o.unload == null && !o.op.allowSceneActivation) { o.op.progress = 0.9f; o.frames--; return; }
             s_ops.RemoveAt(0);
             if (o.unload != null) Unload(o.unload);
             else Load(o.name, o.mode);
@@ -145,10 +140,19 @@ namespace UnityEngine.SceneManagement
             Internal_SceneUnloaded(new Scene(s));
         }
 
+        // each handler on its own: one that throws is logged and the rest still hear of it
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private static void Internal_SceneLoaded(Scene scene, LoadSceneMode mode) => sceneLoaded?.Invoke(scene, mode);
+        private static void Internal_SceneLoaded(Scene scene, LoadSceneMode mode)
+        {
+            foreach (var h in sceneLoaded?.GetInvocationList() ?? new Delegate[0])
+                try { ((Action<Scene, LoadSceneMode>)h)(scene, mode); } catch (Exception e) { Debug.LogException(e); }
+        }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private static void Internal_SceneUnloaded(Scene scene) => sceneUnloaded?.Invoke(scene);
+        private static void Internal_SceneUnloaded(Scene scene)
+        {
+            foreach (var h in sceneUnloaded?.GetInvocationList() ?? new Delegate[0])
+                try { ((Action<Scene>)h)(scene); } catch (Exception e) { Debug.LogException(e); }
+        }
     }
 }

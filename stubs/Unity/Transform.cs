@@ -22,7 +22,6 @@ namespace UnityEngine
         public Vector3 localPosition { get => m_LocalPosition; set { m_LocalPosition = value; s_version++; } }
         public Quaternion localRotation { get => m_LocalRotation; set { m_LocalRotation = value.normalized; s_version++; } }
         public Vector3 localScale { get => m_LocalScale; set { m_LocalScale = value; s_version++; } }
-        public Vector3 localEulerAngles { get => m_LocalRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
 
         public Vector3 position
         {
@@ -34,7 +33,6 @@ namespace UnityEngine
             get => _parent == null ? m_LocalRotation : _parent.rotation * m_LocalRotation;
             set => localRotation = _parent == null ? value : Quaternion.Inverse(_parent.rotation) * value;
         }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         // as Unity's, exact only while no rotated parent scales unevenly
         public Vector3 lossyScale
         {
@@ -65,18 +63,14 @@ namespace UnityEngine
         }
         public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
-        public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
+        public Vector3 forward => rotation * Vector3.forward;
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.rotation = rotation; this.position = position; }
         public Vector3 TransformPoint(Vector3 position) => localToWorldMatrix.MultiplyPoint3x4(position);
-        public Vector3 InverseTransformPoint(Vector3 position) => worldToLocalMatrix.MultiplyPoint3x4(position);
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
 
         public Transform parent { get => _parent; set => SetParent(value, true); }
         public Transform root { get { var t = this; while (t._parent != null) t = t._parent; return t; } }
         public int childCount => _children.Count;
-        public Transform GetChild(int index) => _children[index];
-        public int GetSiblingIndex() => _parent != null ? _parent._children.IndexOf(this) : _go._scene?.roots.IndexOf(_go) ?? 0;
 
         public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform parent, bool worldPositionStays)

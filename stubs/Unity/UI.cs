@@ -16,7 +16,7 @@ namespace UnityEngine
     public sealed class CanvasGroup : Behaviour
     {
         public float alpha = 1f;
-        public bool blocksRaycasts = true, interactable = true;
+        public bool blocksRaycasts = true;
     }
 }
 
