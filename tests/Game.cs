@@ -33,5 +33,13 @@ internal static class Game
         Do("solo");
     }
 
+    /// <summary>Boards for Level_N with the host's General.Plan set to `plan`.</summary>
+    public static void Island(int level, string plan)
+    {
+        ToAirport();
+        Plugin.Plan.Value = plan;
+        Do("island " + level);
+    }
+
     public static string Log => File.ReadAllText(Path.Combine(Session.Folder, "BepInEx", "LogOutput.log"));
 }

@@ -238,8 +238,9 @@ internal static class RoundTable
         int at = Variants.CodeIndex(e.Slot);
         bool Fits(int level) => level != today && IslandCatalog.Code(level) is { } c && c.Length > at && c[at] == letter;
         int best = picked.Where(Fits).DefaultIfEmpty(-1).First();
+        if (best >= 0) return best;
         int bestScore = int.MinValue;
-        for (int level = 0; best < 0 && level < IslandCatalog.Count; level++)
+        for (int level = 0; level < IslandCatalog.Count; level++)
         {
             if (!Fits(level)) continue;
             int score = (IslandCatalog.BundleOf(level) == IslandCatalog.BundleOf(today) ? 500 : 0) - Mathf.Abs(level - today);

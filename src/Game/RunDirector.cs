@@ -195,11 +195,14 @@ internal sealed class RunDirector : MonoBehaviour
     [HarmonyPatch(typeof(MapHandler), nameof(MapHandler.GoToNextSegment))]
     private static bool CampfireAdvance(MapHandler __instance)
     {
-        if (!Active || _lighting == null || Current + 1 >= RoundTable.Rounds.Count)
+        if (!Active || _lighting == null)
             return true;
         // A campfire lit twice moves the run on once.
-        if (!AdvancedFrom.Add(_lighting))
+        if (AdvancedFrom.Contains(_lighting))
             return false;
+        if (Current + 1 >= RoundTable.Rounds.Count)
+            return true;
+        AdvancedFrom.Add(_lighting);
         Round left = RoundTable.Rounds[Current];
         Round r = RoundTable.Rounds[++Current];
         left.Custom?.Leave(left);
