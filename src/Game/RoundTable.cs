@@ -103,6 +103,9 @@ internal static class RoundTable
                 // Its first use is today's object where it stands; any other use is a copy of it.
                 if (usedToday.Add(own)) Take(r, own, own.Unit, Today);
                 else Take(r, own, CopyToday(b, own.Unit), Today + " copy");
+                // A camp beside the unit: today's own, or a copy of it that travels with the copy.
+                if (r.EndCamp == null && own.Campfire != null)
+                    r.EndCamp = r.Unit == own.Unit ? own.Campfire : Beside(CopyToday(b, own.Campfire), r.Unit);
                 if (r.Slot > 0) b.OwnStart[r] = todayStart[r.Slot - 1];
             }
             else if (custom != null && custom.Available)
@@ -152,8 +155,9 @@ internal static class RoundTable
                 else
                 {
                     r.Offset = Stack.Snap(prevEnd - b.OwnStart[r]);
-                    // A pair's unit moves once, with its first round.
+                    // A pair's unit moves once, with its first round; a camp beside it with its round.
                     if (Rounds.Take(i).All(x => x.Unit != r.Unit)) Stack.Lift(r.Unit, r.Offset);
+                    if (r.EndCamp != null && !r.EndCamp.transform.IsChildOf(r.Unit.transform)) r.EndCamp.transform.position += r.Offset;
                 }
             }
             r.Sky = Stack.LiftSky(r.Sky, r.Offset);
@@ -173,17 +177,21 @@ internal static class RoundTable
         float runTop = Rounds.Select(r => SummitOf(r.Content)?.y ?? 0f).DefaultIfEmpty(0f).Max();
         StackPatches.TimelineScale = runTop > todayTop && todayTop > 0f ? todayTop / runTop : 1f;
 
-        // Today's objects a round replaces on its slot hide while it plays; parts no round plays go off.
+        // Today's objects a round replaces on its slot, and no round plays, hide while it plays;
+        // parts no round plays go off.
         foreach (var r in Rounds.Where(r => r.Source != Today))
             foreach (var p in today.Where(p => p.Slot == r.Slot))
-                r.Hide.AddRange(new[] { p.Parent, p.Campfire }.Where(go => go != null && !Ours(r, go)));
+                r.Hide.AddRange(new[] { p.Parent, p.Campfire }.Where(go => go != null && !Rounds.Any(o => Ours(o, go))));
         foreach (var p in today.Where(p => !usedToday.Contains(p)))
         {
             if (p.Parent != null && !Rounds.Any(r => Ours(r, p.Parent))) p.Parent.SetActive(false);
             if (p.Campfire != null && !Rounds.Any(r => Ours(r, p.Campfire))) p.Campfire.SetActive(false);
         }
         foreach (var r in Rounds.Skip(1))
+        {
             if (r.Unit != null && r.Unit != Rounds[0].Unit) r.Unit.SetActive(false);
+            if (r.EndCamp != null) r.EndCamp.SetActive(false);
+        }
 
         Install(Rounds[0], false);
         Ready = true;
@@ -213,6 +221,14 @@ internal static class RoundTable
         original.SetActive(active);
         copy.transform.position -= Stack.LiftOf(original.transform);
         return copy;
+    }
+
+    /// <summary>A copied camp that stood beside its unit goes with the unit's copy.</summary>
+    private static GameObject Beside(GameObject camp, GameObject unit)
+    {
+        camp.transform.SetParent(unit.transform, true);
+        camp.SetActive(true);
+        return camp;
     }
 
     /// <summary>What every copy gets: pointed at today's map, its views and scripts set up, switched off.</summary>
@@ -273,12 +289,7 @@ internal static class RoundTable
             if (!units.TryGetValue(part.Unit, out var unit)) units[part.Unit] = unit = Copy(part.Unit);
             Take(r, part, unit, island.SceneName);
             // A campfire outside the unit is copied on its own and travels with the unit.
-            if (r.EndCamp == null && part.Campfire != null)
-            {
-                r.EndCamp = Copy(part.Campfire);
-                r.EndCamp.transform.SetParent(unit.transform, true);
-                r.EndCamp.SetActive(true);
-            }
+            if (r.EndCamp == null && part.Campfire != null) r.EndCamp = Beside(Copy(part.Campfire), unit);
             r.Island = level;
             r.Light = light;
             if (r.Slot > 0 && island.Map.segments[r.Slot - 1]._segmentCampfire is { } start)
@@ -358,8 +369,9 @@ internal static class RoundTable
     {
         foreach (var go in today.SelectMany(p => new[] { p.Unit, p.Parent, p.Campfire }).Where(go => go != null).Distinct())
             b.TodayState.Add((go, go.activeSelf));
-        foreach (var unit in today.Select(p => p.Unit).Distinct())
-            b.TodayUnits.Add((unit, unit.transform.position));
+        // Units first: a camp inside one is back in place once its unit is.
+        foreach (var go in today.Select(p => p.Unit).Concat(today.Select(p => p.Campfire)).Where(go => go != null).Distinct())
+            b.TodayUnits.Add((go, go.transform.position));
         foreach (var s in map.segments)
             b.Segments.Add((s, s._segmentParent, s._segmentCampfire, s.hasVariant));
     }
@@ -405,12 +417,16 @@ internal static class RoundTable
         Stack.Follow(r, prime: true);
     }
 
-    /// <summary>Once the round's content is on: fog and walls follow it, earlier rounds go off.</summary>
+    /// <summary>Once the round's content is on: fog and walls follow it, earlier rounds go off but the start camp.</summary>
     public static void AfterSwitch(Round r)
     {
         Stack.Follow(r);
         for (int slot = 0; slot < MapHandler.Instance.segments.Length; slot++)
             if (slot != r.Slot) Stack.WallsOff(slot);
+        // The camp the scout stands at, lit, stays where it is when its unit goes.
+        var start = r.Index > 0 ? Rounds[r.Index - 1] : null;
+        if (start?.EndCamp != null && start.Unit != null && start.Unit != r.Unit && start.EndCamp.transform.IsChildOf(start.Unit.transform))
+            start.EndCamp.transform.SetParent(MapHandler.Instance.transform, true);
         foreach (var earlier in Rounds.Where(o => o.Index < r.Index && o.Unit != null && o.Unit != r.Unit))
             earlier.Unit.SetActive(false);
     }

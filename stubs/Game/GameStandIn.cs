@@ -53,7 +53,8 @@ public static class GameStandIn
         return true;
     }
 
-    // The scout walks to the nearest campfire not yet lit and lights it.
+    // The scout goes to the nearest campfire not yet lit, spends a second of play there (frames run
+    // here, so call it between frames) and lights it.
     public static Campfire LightNearest()
     {
         var me = Character.localCharacter;
@@ -63,7 +64,8 @@ public static class GameStandIn
             .OrderBy(c => Vector3.Distance(c.transform.position, me.Center)).FirstOrDefault();
         if (fire == null) return null;
         me.WarpPlayerRPC(fire.transform.position - fire.transform.forward * 3f + Vector3.up * 1.5f, false);
-        fire.Interact_CastFinished(me);
+        for (float t = 0f; t < 1f; t += Engine.Step) Engine.Frame();
+        if (fire != null && me != null) fire.Interact_CastFinished(me);
         return fire;
     }
 

@@ -83,7 +83,8 @@ public static class IslandBuilder
             var chest = statue.AddComponent<RespawnChest>();
             chest.SegmentNumber = (Segment)(slot + 1);
             chest.itemPrefab = ItemDatabase.Find("Lantern").gameObject;
-            statue.AddComponent<Peak.SpawnedItemTracker>().Init();
+            // the unpacking of the island sets up the trackers of the statues it holds
+            (statue.GetComponent<Peak.SpawnedItemTracker>() ?? statue.AddComponent<Peak.SpawnedItemTracker>()).Init();
             seg._segmentCampfire = root;
         }
         content.SetActive(slot == 0);
@@ -189,7 +190,7 @@ public static class IslandBuilder
         for (int k = 0; k < segs.Count; k++)
         {
             segs[k].wallNext = Go("WallNext_" + k, walls.transform, new Vector3(0f, Y(k + 1), Z(k + 1) + 5f));
-            segs[k].wallPrevious = Go("WallPrevious_" + k, walls.transform, new Vector3(0f, Y(k), Z(k) - 5f));
+            segs[k].wallPrevious = Go("WallPrevious_" + k, walls.transform, new Vector3(0f, Y(k), Z(k) - 40f));
             segs[k].wallNext.SetActive(k == 0);
             segs[k].wallPrevious.SetActive(k == 0);
         }

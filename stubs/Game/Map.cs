@@ -135,8 +135,11 @@ public class MapHandler : Singleton<MapHandler>
     {
         yield return null;
         JumpToSegmentLogic(Segment.Peak, new HashSet<int>(), false, true);
-        if (VoidBiome.instance != null && Character.localCharacter != null)
-            Character.localCharacter.WarpPlayerRPC(VoidBiome.instance.transform.position + Vector3.up * 2f, false);
+        // the scout, dead or alive, comes to in the Nadir
+        var me = Character.localCharacter;
+        if (VoidBiome.instance == null || me == null) yield break;
+        me.data.dead = false;
+        me.WarpPlayerRPC(VoidBiome.instance.GetSpawnPosition(0) + Vector3.up, false);
     }
 }
 
@@ -191,6 +194,13 @@ public class RespawnChest : MonoBehaviour
     public Segment SegmentNumber;
     public bool IsSpent;
     public GameObject itemPrefab;
+
+    // The statue brings its item tracker; the island's unpacking sets it up (Init), so one placed
+    // later keeps a half-made tracker.
+    private void Awake()
+    {
+        if (GetComponent<Peak.SpawnedItemTracker>() == null) gameObject.AddComponent<Peak.SpawnedItemTracker>();
+    }
 
     public void Interact_CastFinished(Character interactor)
     {
@@ -353,13 +363,17 @@ public class VoidBiome : MonoBehaviour
     private void OnDestroy() { if (instance == this) { instance = null; VoidBiomeActive = false; } }
     public Vector3 GetSpawnPosition(int i) => spawns.Length > 0 ? spawns[i % spawns.Length].position : transform.position + Vector3.up;
 
-    // The mountain goes off, the void on.
+    // The mountain goes off (each segment and the biome object holding it), the void on.
     public void Enter()
     {
         var mh = MapHandler.Instance;
         if (mh != null)
-            foreach (var s in mh.segments.Take(5))
-                if (s._segmentParent != null) s._segmentParent.SetActive(false);
+            foreach (var s in mh.segments.Take(5).Where(s => s._segmentParent != null))
+            {
+                s._segmentParent.SetActive(false);
+                var unit = s._segmentParent.GetComponentInParent<Biome>(true);
+                if (unit != null) unit.gameObject.SetActive(false);
+            }
         if (segment._segmentParent != null) segment._segmentParent.SetActive(true);
         VoidBiomeActive = true;
     }

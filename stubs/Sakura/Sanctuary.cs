@@ -54,7 +54,8 @@ namespace SakuraSanctuary.Game
             int steps = Mathf.Clamp((int)(len / 10f), 4, 24);
             for (int i = 0; i < steps; i++)
             {
-                var at = Vector3.Lerp(a, b, (i + 0.5f) / steps);
+                // the last terrace carries the end camp
+                var at = Vector3.Lerp(a, b, (i + 1f) / steps);
                 Piece(world, "Terrace " + i, at + Vector3.down * 0.5f).AddComponent<BoxCollider>().size = new Vector3(20f, 1f, len / steps + 2f);
                 if (i % 4 == 3) yield return null;
             }
