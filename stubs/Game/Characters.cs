@@ -282,6 +282,9 @@ public static class ItemDatabase
         Add<Item>("Flare").gameObject.AddComponent<Flare>();
         Add<Item>("Lantern");
         Add<Item>("Marshmallow");
+        // what Lost City's play kit hands out: the jetpack takes the back
+        Add<Backpack>("Jetpack").backpackType = BackpackSlot.BackpackType.Satchel;
+        Add<Item>("ChainLauncher");
         foreach (var item in list) Engine.Asset(item.gameObject, "0_Items");
         return list;
     }
