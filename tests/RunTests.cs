@@ -91,6 +91,30 @@ public class RunTests
     }
 
     [Fact]
+    public void TheHeightChecksFollowTheLiftedRound()
+    {
+        Game.Island(6, Plan);
+        for (int i = 0; i < 4; i++) Game.Do("light");
+        var r = RunDirector.CurrentRound;
+        Assert.Equal("caldera", r.Id);
+        Assert.Equal(250f, r.Offset.y);
+        var me = Character.localCharacter;
+        // the scout, 1000 m up, is 750 m up the caldera's own climb
+        var scoutmaster = Object.FindFirstObjectByType<Scoutmaster>();
+        scoutmaster.LookForTarget();
+        Assert.Same(me, scoutmaster.target);
+        scoutmaster.VerifyTarget();
+        Assert.Same(me, scoutmaster.target);
+        var guidebook = Object.FindFirstObjectByType<Guidebook>();
+        Assert.True(guidebook.GuidebookPageValid(3));
+        Assert.False(guidebook.GuidebookPageValid(4));
+        // the reconnect ceiling rises with the highest lift
+        me.WarpPlayerRPC(me.Center + Vector3.up * 400f, false);
+        Assert.False(ReconnectData.CreateFromCharacter(me).dead);
+        Assert.True(StackPatches.TimelineScale < 1f);
+    }
+
+    [Fact]
     public void AGuestLandsInTheRoundsRound()
     {
         Game.ToTitle();

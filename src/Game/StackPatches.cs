@@ -215,7 +215,6 @@ internal static class StackPatches {
 
     // can't keep track of lost adventurers high on a stack
     [HarmonyPrefix]
-    [HarmonyPatch(typeof(Scoutmaster), nameof(Scoutmaster.LookForTarget))]
     [HarmonyPatch(typeof(Scoutmaster), nameof(Scoutmaster.VerifyTarget))]
     static void ScoutmasterBefore(Scoutmaster __instance, out float __state) {
         // The lift is carried in the state so the finalizer removes exactly what was added.
@@ -223,11 +222,17 @@ internal static class StackPatches {
         __instance.maxAggroHeight += __state;
     }
     [HarmonyFinalizer]
-    [HarmonyPatch(typeof(Scoutmaster), nameof(Scoutmaster.LookForTarget))]
     [HarmonyPatch(typeof(Scoutmaster), nameof(Scoutmaster.VerifyTarget))]
     static void ScoutmasterAfter(Scoutmaster __instance, float __state) {
         __instance.maxAggroHeight -= __state;
     }
+    // Harmony merges the attributes of one method into one target, so each method has its own pair.
+    [HarmonyPrefix]
+    [HarmonyPatch(typeof(Scoutmaster), nameof(Scoutmaster.LookForTarget))]
+    static void LookBefore(Scoutmaster __instance, out float __state) => ScoutmasterBefore(__instance, out __state);
+    [HarmonyFinalizer]
+    [HarmonyPatch(typeof(Scoutmaster), nameof(Scoutmaster.LookForTarget))]
+    static void LookAfter(Scoutmaster __instance, float __state) => ScoutmasterAfter(__instance, __state);
 
     // bad spawns get killed if too high above the spawn point
     [HarmonyTranspiler]
