@@ -56,7 +56,7 @@ public class LobbyTests
     }
 
     [Fact]
-    public void WillRunOnlyOnAnIslandWithoutAConflict()
+    public void WillRunOnlyOnAnIslandWithoutAConflictOrOff()
     {
         Game.ToAirport();
         Assert.True(PlanSync.WillRun("Level_4"));
@@ -64,5 +64,8 @@ public class LobbyTests
         Plugin.ConflictingPlugin = "AllBiomes";
         try { Assert.False(PlanSync.WillRun("Level_4")); Assert.Null(PlanSync.ForIsland()); }
         finally { Plugin.ConflictingPlugin = null; }
+        Plugin.DevPlan.Value = "off";
+        try { Assert.False(PlanSync.WillRun("Level_4")); Assert.Null(PlanSync.ForIsland()); }
+        finally { Plugin.DevPlan.Value = ""; }
     }
 }
