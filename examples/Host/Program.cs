@@ -15,7 +15,7 @@ Console.WriteLine($"game folder {session.Folder}; {GameStandIn.Status()}");
 string line;
 while (!session.Quit && (line = Console.ReadLine()) != null)
 {
-    Console.WriteLine("> " + line);
+    if (Console.IsInputRedirected) Console.WriteLine("> " + line);
     var said = session.Do(line);
     if (said.Length > 0) Console.WriteLine(said);
 }
