@@ -54,7 +54,6 @@ namespace UnityEngine.InputSystem.Controls
         private readonly Keyboard _kb;
         private readonly Key _key;
         internal KeyControl(Keyboard kb, Key key) { _kb = kb; _key = key; }
-        public bool isPressed => _kb._down.Contains(_key);
         public bool wasPressedThisFrame => _kb._down.Contains(_key) && !_kb._before.Contains(_key);
     }
 }

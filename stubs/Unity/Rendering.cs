@@ -44,7 +44,6 @@ namespace UnityEngine
         // colours and vectors share one store, as on the GPU
         public static void SetGlobalVector(string name, Vector4 value) => s_vectors[PropertyToID(name)] = value;
         public static Vector4 GetGlobalVector(string name) => s_vectors.TryGetValue(PropertyToID(name), out var v) ? v : default;
-        public static void SetGlobalColor(string name, Color value) => SetGlobalVector(name, value);
         public static Color GetGlobalColor(string name) => GetGlobalVector(name);
     }
 
