@@ -58,6 +58,10 @@ public class RunTests
                 .Where(c => c.name.StartsWith("Ground")).Min(c => c.transform.position.y + 5f);
             Assert.Equal(rounds[i - 1].EndCamp.transform.position.y, low, 1);
         }
+        // a copied revive statue gets its item tracker once it is touched
+        var statue = rounds[1].EndCamp.GetComponentInChildren<RespawnChest>(true);
+        statue.Interact_CastFinished(Character.localCharacter);
+        Assert.Equal(2, statue.GetComponent<Peak.SpawnedItemTracker>().SpawnedItems.Count);
         // a last Kiln leads to the Peak: no end camp, the summit's statue
         Assert.True(rounds[5].ToThePeak);
         Assert.Null(rounds[5].EndCamp);
