@@ -100,12 +100,11 @@ internal static class RoundTable
             var custom = CustomBiomes.Find(e.Id);
             if (own != null)
             {
-                // Its first use is today's object where it stands; any other use is a copy of it.
-                if (usedToday.Add(own)) Take(r, own, own.Unit, Today);
-                else Take(r, own, CopyToday(b, own.Unit), Today + " copy");
-                // A camp beside the unit: today's own, or a copy of it that travels with the copy.
-                if (r.EndCamp == null && own.Campfire != null)
-                    r.EndCamp = r.Unit == own.Unit ? own.Campfire : Beside(CopyToday(b, own.Campfire), r.Unit);
+                // Today's object where it stands (a plan names each part once, so never a copy of it).
+                usedToday.Add(own);
+                Take(r, own, own.Unit, Today);
+                // A camp beside the unit is today's own.
+                if (r.EndCamp == null) r.EndCamp = own.Campfire;
                 if (r.Slot > 0) b.OwnStart[r] = todayStart[r.Slot - 1];
             }
             else if (custom != null && custom.Available)
