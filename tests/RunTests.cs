@@ -122,7 +122,8 @@ public class RunTests
     public void AGuestLandsInTheRoundsRound()
     {
         Game.ToTitle();
-        Game.Do("guest 6 " + Plan + " 3");
+        // the host's room holds its Lost City rules too: a guest builds the city on the way
+        Game.Do("guest 6 shore,lostcity,roots,mesa,-tropics,-alpine,-caldera,-kiln,-gloom,-citadel,-sakura,peak 3");
         Assert.Equal(3, RunDirector.Current);
         Assert.Contains("BiomePicker: joined at round 3 Mesa", Game.Log);
         Assert.Same(RoundTable.Rounds[3].Content, MapHandler.Instance.segments[2]._segmentParent);

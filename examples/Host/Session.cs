@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using BepInEx.Bootstrap;
+using LostCity.Game;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Hashtable = ExitGames.Client.Photon.Hashtable;
@@ -48,8 +49,7 @@ public sealed class Session
             "f6" => Hold(Key.F6),
             "save" => Run(GameStandIn.Save),
             "continue" => Run(GameStandIn.Continue),
-            "guest" when words.Length == 4 => Run(() => GameStandIn.Guest(int.Parse(words[1]),
-                new Hashtable { ["BiomePicker.plan"] = words[2], ["BiomePicker.round"] = int.Parse(words[3]) })),
+            "guest" when words.Length == 4 => Run(() => GameStandIn.Guest(int.Parse(words[1]), HostRoom(words[2], int.Parse(words[3])))),
             "status" => GameStandIn.Status(),
             "wait" when words.Length == 2 => Frames((int)(float.Parse(words[1]) / Engine.Step)),
             "quit" => Run(Application.Quit),
@@ -63,6 +63,15 @@ public sealed class Session
     public void RunUntilQuit()
     {
         for (int n = 0; n < MaxFrames * 3 && !Engine.QuitRequested; n++) Engine.Frame();
+    }
+
+    /// <summary>The room of a host at `round` of `plan`: what its plug-ins put there before the island loads.</summary>
+    private static Hashtable HostRoom(string plan, int round)
+    {
+        var room = new Hashtable { ["BiomePicker.plan"] = plan, ["BiomePicker.round"] = round };
+        if (Chainloader.PluginInfos.ContainsKey("Syrara.LostCity"))
+            room[SessionRules.RoomKey] = SessionRules.OfThisHost().ToString();
+        return room;
     }
 
     private static string Run(Action a) { a(); return ""; }

@@ -11,7 +11,7 @@ namespace LostCity.Game
 {
     public sealed class SessionRules
     {
-        const string RoomKey = "LostCity.rules";
+        public const string RoomKey = "LostCity.rules";
         public int Floors;
 
         public override string ToString() => "floors=" + Floors;
@@ -28,12 +28,15 @@ namespace LostCity.Game
                 warning = "the room holds no Lost City rules";
                 return null;
             }
-            var rules = new SessionRules { Floors = Math.Max(1, Plugin.Floors.Value) };
+            var rules = OfThisHost();
             var text = rules.ToString();
             if (PhotonNetwork.InRoom && !(PhotonNetwork.CurrentRoom.CustomProperties.TryGetValue(RoomKey, out var old) && (old as string) == text))
                 PhotonNetwork.CurrentRoom.SetCustomProperties(new ExitGames.Client.Photon.Hashtable { [RoomKey] = text });
             return rules;
         }
+
+        /// <summary>The rules this client makes as a host: its own Floors setting.</summary>
+        public static SessionRules OfThisHost() => new SessionRules { Floors = Math.Max(1, Plugin.Floors.Value) };
     }
 
     public static class Seeds
