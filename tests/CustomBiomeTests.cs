@@ -54,6 +54,15 @@ public class CustomBiomeTests
     }
 
     [Fact]
+    public void SakuraMeasuresFromTheEndOfTodaysPartOnItsSlot()
+    {
+        // Level_2 has Tropics on slot 1: the stage moves that unit while Sakura measures
+        Game.Island(2, "shore,tropics,sakura,-roots,-lostcity,-alpine,mesa,-caldera,-kiln,-gloom,-citadel,peak");
+        var measured = Game.Log.Split('\n').Last(l => l.Contains("Sakura Sanctuary: measured"));
+        Assert.Contains("measured 350 m long, rises 250 m", measured);
+    }
+
+    [Fact]
     public void WithoutThePlugInsTheirBiomesDropOut()
     {
         var log = Game.RunHost("solo\nisland 2\nquit\n", "--without", "lostcity", "--without", "sakura");

@@ -306,12 +306,15 @@ internal static class RoundTable
         var part = today.FirstOrDefault(p => p.Slot == r.Slot)
             ?? throw new InvalidOperationException($"today's island has no slot {r.Slot} for {r.Title}");
         r.Offset = Stack.Snap(prev.EndCamp.transform.position - ownStart);
+        // The stage may move today's unit on this slot: a start camp in it is handed on as a copy that stays put.
+        var start = prev.EndCamp.transform.IsChildOf(part.Unit.transform) ? CopyToday(b, prev.EndCamp) : prev.EndCamp;
+        start.transform.position = prev.EndCamp.transform.position;
         var st = new CustomStage
         {
             Slot = r.Slot,
             Map = b.Map,
             Scene = b.Map.gameObject.scene,
-            Start = prev.EndCamp.GetComponentInChildren<Campfire>(true),
+            Start = start.GetComponentInChildren<Campfire>(true),
             Offset = r.Offset,
             Shore = today.FirstOrDefault(p => p.Slot == 0)?.Unit,
             Today = part,
@@ -320,6 +323,7 @@ internal static class RoundTable
             CopyToday = go => CopyToday(b, go),
         };
         yield return r.Custom.Build(st);
+        if (start != prev.EndCamp) Object.Destroy(start);
         r.Unit = st.Unit;
         r.Content = st.Content;
         r.EndCamp = st.EndCamp;
