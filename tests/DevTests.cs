@@ -1,4 +1,8 @@
+using System;
 using System.IO;
+using System.Linq;
+using BiomePicker.Dev;
+using UnityEngine;
 using Xunit;
 
 namespace BiomePicker.Tests;
@@ -36,5 +40,23 @@ public class DevTests
         Assert.Contains("ok: island", File.ReadAllText(Path.Combine(output, "autotest.txt")));
         Assert.Contains("after swap: slot 2 is Tropics", File.ReadAllText(Path.Combine(output, "donor_report.txt")));
         Assert.NotEmpty(Directory.GetFiles(Path.Combine(output, "shots"), "*.png"));
+    }
+
+    [Fact]
+    public void ThePeakLabMapsAPillarWithAColliderOfItsOwn()
+    {
+        Game.Island(3, "");
+        var pillar = UnityEngine.Object.FindObjectsByType<Peak.ScoutStatue>(FindObjectsInactive.Include, FindObjectsSortMode.None)
+            .First().transform.parent;
+        // the summit's round switched on, as when the scout stands there, and the pillar solid itself
+        for (var up = pillar; up != null; up = up.parent) up.gameObject.SetActive(true);
+        pillar.gameObject.AddComponent<BoxCollider>().size = new Vector3(4f, 4f, 4f);
+        var driver = new GameObject("AutoTestDriver");
+        driver.SetActive(false);                 // off: it runs this lab alone, not its own way from the title
+        Exception failed = null;
+        var lab = AutoTestDriver.Safe(PeakLab.Run(driver.AddComponent<AutoTestDriver>()), e => failed = e);
+        while (lab.MoveNext()) Game.Do("wait 1");
+        Assert.Null(failed);
+        Assert.Contains("=" + pillar.name, File.ReadAllText(Path.Combine(Plugin.OutputFolder, "peak_report.txt")));
     }
 }

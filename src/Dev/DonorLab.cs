@@ -109,7 +109,7 @@ internal static class DonorLab
         // 80 units of it. The first one whose biome differs from today's and that has a parent is
         // taken.
         var donorSeg = Candidates(donor.Map, 1).FirstOrDefault(s => s._biome != todaysBiome && s._segmentParent != null);
-        if (donorSeg == null) { note($"donor has no slot-2 variant other than {todaysBiome}; stopping"); yield break; }
+        if (donorSeg == null) { note($"donor has no slot-2 variant other than {todaysBiome}; stopping"); yield return donor.Unload(); yield break; }
         var src = BiomeObject(donorSeg._segmentParent);
         note($"copying donor {donorSeg._biome}: biome object {MapDump.Path(src.transform)}, parent {MapDump.Path(donorSeg._segmentParent.transform)}, campfire {MapDump.Path(donorSeg._segmentCampfire != null ? donorSeg._segmentCampfire.transform : null)}");
 

@@ -178,11 +178,12 @@ namespace BiomePicker.Dev
                 heroText.alignment = TextAlignmentOptions.Center;
                 heroText.textWrappingMode = TextWrappingModes.NoWrap;
                 heroText.alpha = 1f;              // the game fades it in; a still wants it solid
+                Material heroMat = null;
                 if (edge > 0f)
                 {
                     // fontMaterial yields a material instance, so the underlay changes stay off
                     // the shared material the game's heading uses.
-                    var heroMat = heroText.fontMaterial;          // per instance
+                    heroMat = heroText.fontMaterial;              // per instance
                     heroText.outlineWidth = edge;                 // dark, however the line is coloured
                     heroText.outlineColor = new Color32(36, 26, 44, 255);
                     if (shadow)
@@ -204,6 +205,7 @@ namespace BiomePicker.Dev
                 heroRt.pivot = new Vector2(0.5f, 0.5f);
                 heroRt.offsetMin = heroRt.offsetMax = Vector2.zero;
                 yield return Capture(name, px, canvasGo);
+                if (heroMat != null) Object.Destroy(heroMat);     // the canvas does not take the instance with it
                 yield break;
             }
 

@@ -298,9 +298,9 @@ internal static class Parity
               $"helicopter rope dropped" + (seq != null && seq.ropeInstance != null ? $" at {V(seq.ropeInstance.transform.position)}, {Vector3.Distance(seq.ropeInstance.transform.position, me.Center):F0} m from the scout" : ""));
         t0 = Time.realtimeSinceStartup;
         // the run ends at the end cutscene, unless the scout dies first
-        while (!Character.localCharacter.data.dead && !(ph.isPlayingCinematic) && Time.realtimeSinceStartup - t0 < 90f)
+        while (!Character.localCharacter.data.dead && ph != null && !(ph.isPlayingCinematic) && Time.realtimeSinceStartup - t0 < 90f)
             yield return null;
-        check(ph.isPlayingCinematic && ph.endCutscene != null && ph.endCutscene.activeInHierarchy,
+        check(ph != null && ph.isPlayingCinematic && ph.endCutscene != null && ph.endCutscene.activeInHierarchy,
               $"the run ended in the end cutscene ({Time.realtimeSinceStartup - t0:F0} s after the rope), won {me.refs.stats.won}");
         // the film itself, then the game's own end screen
         Shots.Shot("flare_end_cutscene", Camera.main != null ? Camera.main.transform.position : summit + Vector3.up * 5f, summit, 1600, 900);

@@ -186,8 +186,8 @@ internal static class PeakLab
                 if (!any) { row.Append("   .  "); continue; }
                 Transform s = hit.collider.transform;
                 // A hit inside the pillar is climbed up to the pillar's direct child, so all
-                // pieces of one part share a letter.
-                if (s.IsChildOf(pillar))
+                // pieces of one part share a letter; a hit on the pillar itself stays as it is.
+                if (s != pillar && s.IsChildOf(pillar))
                     while (s.parent != pillar) s = s.parent;
                 // A part of the pillar by its own name, anything else with its parent's name.
                 string nm = s.IsChildOf(pillar) ? s.name : s.parent?.name + "/" + s.name;
