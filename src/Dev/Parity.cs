@@ -8,7 +8,6 @@ using Photon.Pun;
 using UnityEngine;
 using HarmonyLib;
 using Zorro.Core;
-using ParityAccess = HarmonyLib.AccessTools;
 
 namespace BiomePicker.Dev;
 
@@ -29,14 +28,14 @@ internal static class Parity
         public string Key => Id + "@" + Island;
     }
 
-    private static readonly ParityAccess.FieldRef<DayNightManager, bool> Blending =
-        ParityAccess.FieldRefAccess<DayNightManager, bool>("isBlending");
-    private static readonly ParityAccess.FieldRef<DayNightManager, float> ProfileBlend =
-        ParityAccess.FieldRefAccess<DayNightManager, float>("profileBlend");
-    private static readonly ParityAccess.FieldRef<AmbienceAudio, GameObject> VolcanoObj =
-        ParityAccess.FieldRefAccess<AmbienceAudio, GameObject>("_volcanoObj");
-    private static readonly ParityAccess.FieldRef<AmbienceAudio, CitadelAmbience> CitadelObj =
-        ParityAccess.FieldRefAccess<AmbienceAudio, CitadelAmbience>("_citadelAmbience");
+    private static readonly AccessTools.FieldRef<DayNightManager, bool> Blending =
+        AccessTools.FieldRefAccess<DayNightManager, bool>("isBlending");
+    private static readonly AccessTools.FieldRef<DayNightManager, float> ProfileBlend =
+        AccessTools.FieldRefAccess<DayNightManager, float>("profileBlend");
+    private static readonly AccessTools.FieldRef<AmbienceAudio, GameObject> VolcanoObj =
+        AccessTools.FieldRefAccess<AmbienceAudio, GameObject>("_volcanoObj");
+    private static readonly AccessTools.FieldRef<AmbienceAudio, CitadelAmbience> CitadelObj =
+        AccessTools.FieldRefAccess<AmbienceAudio, CitadelAmbience>("_citadelAmbience");
 
     /// <summary>
     /// Holds off the game's end-of-run check while a dead scout is taken to the Nadir.
