@@ -30,54 +30,54 @@ internal static class Stack
             {
                 // Clones end up moved by shift, so the source collider is tested at the unshifted
                 // point at - shift.
-                if (!(collider == null) && !collider.isTrigger && Near(collider, at - shift, reach))
+                if (collider != null && !collider.isTrigger && Near(collider, at - shift, reach))
                 {
-                    GameObject gameObject = new GameObject("c")
+                    GameObject piece = new GameObject("c")
                     {
                         layer = collider.gameObject.layer
                     };
                     // lossyScale becomes localScale before parenting. _stand is a new root object,
                     // so worldPositionStays keeps this world pose and scale.
-                    gameObject.transform.SetPositionAndRotation(collider.transform.position + shift, collider.transform.rotation);
-                    gameObject.transform.localScale = collider.transform.lossyScale;
-                    gameObject.transform.SetParent(_stand.transform, worldPositionStays: true);
+                    piece.transform.SetPositionAndRotation(collider.transform.position + shift, collider.transform.rotation);
+                    piece.transform.localScale = collider.transform.lossyScale;
+                    piece.transform.SetParent(_stand.transform, worldPositionStays: true);
                     switch (collider)
                     {
                         case MeshCollider meshCollider when meshCollider.sharedMesh != null:
                             {
-                                MeshCollider meshCollider2 = gameObject.AddComponent<MeshCollider>();
-                                meshCollider2.cookingOptions = meshCollider.cookingOptions;
-                                meshCollider2.convex = meshCollider.convex;
-                                meshCollider2.sharedMesh = meshCollider.sharedMesh;
+                                MeshCollider copy = piece.AddComponent<MeshCollider>();
+                                copy.cookingOptions = meshCollider.cookingOptions;
+                                copy.convex = meshCollider.convex;
+                                copy.sharedMesh = meshCollider.sharedMesh;
                                 break;
                             }
                         case BoxCollider boxCollider:
                             {
-                                BoxCollider boxCollider2 = gameObject.AddComponent<BoxCollider>();
-                                boxCollider2.center = boxCollider.center;
-                                boxCollider2.size = boxCollider.size;
+                                BoxCollider copy = piece.AddComponent<BoxCollider>();
+                                copy.center = boxCollider.center;
+                                copy.size = boxCollider.size;
                                 break;
                             }
                         case SphereCollider sphereCollider:
                             {
-                                SphereCollider sphereCollider2 = gameObject.AddComponent<SphereCollider>();
-                                sphereCollider2.center = sphereCollider.center;
-                                sphereCollider2.radius = sphereCollider.radius;
+                                SphereCollider copy = piece.AddComponent<SphereCollider>();
+                                copy.center = sphereCollider.center;
+                                copy.radius = sphereCollider.radius;
                                 break;
                             }
                         case CapsuleCollider capsuleCollider:
                             {
-                                CapsuleCollider capsuleCollider2 = gameObject.AddComponent<CapsuleCollider>();
-                                capsuleCollider2.center = capsuleCollider.center;
-                                capsuleCollider2.radius = capsuleCollider.radius;
-                                capsuleCollider2.height = capsuleCollider.height;
-                                capsuleCollider2.direction = capsuleCollider.direction;
+                                CapsuleCollider copy = piece.AddComponent<CapsuleCollider>();
+                                copy.center = capsuleCollider.center;
+                                copy.radius = capsuleCollider.radius;
+                                copy.height = capsuleCollider.height;
+                                copy.direction = capsuleCollider.direction;
                                 break;
                             }
                         default:
                             // Any other collider type, or a mesh collider with no sharedMesh, is
                             // dropped without being counted.
-                            UnityEngine.Object.DestroyImmediate(gameObject);
+                            UnityEngine.Object.DestroyImmediate(piece);
                             continue;
                     }
                     Count++;
@@ -91,15 +91,14 @@ internal static class Stack
         public float? Height(float x, float z, float fromY, float depth)
         {
             float? result = null;
-            RaycastHit[] array = Physics.RaycastAll(new Vector3(x, fromY, z), Vector3.down, depth, -1, QueryTriggerInteraction.Ignore);
-            foreach (RaycastHit raycastHit in array)
+            foreach (RaycastHit hit in Physics.RaycastAll(new Vector3(x, fromY, z), Vector3.down, depth, -1, QueryTriggerInteraction.Ignore))
             {
                 // Only hits on the cloned colliders under _stand count, so real scene geometry at
                 // the same spot is ignored. The highest hit is kept, giving the top surface when
                 // colliders overlap.
-                if (raycastHit.collider.transform.IsChildOf(_stand.transform) && (!result.HasValue || raycastHit.point.y > result.Value))
+                if (hit.collider.transform.IsChildOf(_stand.transform) && (!result.HasValue || hit.point.y > result.Value))
                 {
-                    result = raycastHit.point.y;
+                    result = hit.point.y;
                 }
             }
             return result;
@@ -119,12 +118,11 @@ internal static class Stack
                     {
                         if (i != 0 || j != 0 || k != 0)
                         {
-                            RaycastHit[] array = Physics.RaycastAll(at, new Vector3(i, j, k).normalized, max, -1, QueryTriggerInteraction.Ignore);
-                            foreach (RaycastHit raycastHit in array)
+                            foreach (RaycastHit hit in Physics.RaycastAll(at, new Vector3(i, j, k).normalized, max, -1, QueryTriggerInteraction.Ignore))
                             {
-                                if (raycastHit.collider.transform.IsChildOf(_stand.transform) && (!result.HasValue || raycastHit.distance < result.Value))
+                                if (hit.collider.transform.IsChildOf(_stand.transform) && (!result.HasValue || hit.distance < result.Value))
                                 {
-                                    result = raycastHit.distance;
+                                    result = hit.distance;
                                 }
                             }
                         }
@@ -172,11 +170,11 @@ internal static class Stack
         NativeCutouts.Clear();
         LiftedUnits.Clear();
         // Only the cloned sky profiles are destroyed. The originals they map to are left alone.
-        foreach (DayNightProfile value in LiftedSkies.Keys)
+        foreach (DayNightProfile clone in LiftedSkies.Keys)
         {
-            if (value != null)
+            if (clone != null)
             {
-                UnityEngine.Object.Destroy(value);
+                UnityEngine.Object.Destroy(clone);
             }
         }
         LiftedSkies.Clear();
@@ -211,43 +209,40 @@ internal static class Stack
         }
         // A later lift of the same unit replaces its recorded offset rather than adding to it.
         LiftedUnits[unit.transform] = offset;
-        int num = 0;
-        Spawner[] componentsInChildren = unit.GetComponentsInChildren<Spawner>(includeInactive: true);
-        for (int i = 0; i < componentsInChildren.Length; i++)
+        int moved = 0;
+        foreach (Spawner spawner in unit.GetComponentsInChildren<Spawner>(includeInactive: true))
         {
-            if (componentsInChildren[i].heightBasedSpawnPools == null)
+            if (spawner.heightBasedSpawnPools == null)
             {
                 continue;
             }
-            foreach (Spawner.HeightBasedSpawnListEntry heightBasedSpawnPool in componentsInChildren[i].heightBasedSpawnPools)
+            foreach (Spawner.HeightBasedSpawnListEntry pool in spawner.heightBasedSpawnPools)
             {
                 // Height-based spawn thresholds are stored as minimumZ and shifted by offset.z.
                 // The wind bands below shift by offset.y instead.
-                heightBasedSpawnPool.minimumZ += offset.z;
-                num++;
+                pool.minimumZ += offset.z;
+                moved++;
             }
         }
-        WindHeightEffect[] componentsInChildren2 = unit.GetComponentsInChildren<WindHeightEffect>(includeInactive: true);
-        foreach (WindHeightEffect obj in componentsInChildren2)
+        foreach (WindHeightEffect wind in unit.GetComponentsInChildren<WindHeightEffect>(includeInactive: true))
         {
-            obj.fromHeight += offset.y;
-            obj.toHeight += offset.y;
+            wind.fromHeight += offset.y;
+            wind.toHeight += offset.y;
         }
-        if (num > 0)
+        if (moved > 0)
         {
-            Plugin.Log.LogInfo($"[Rounds] {unit.name}: {num} spawn pool lines moved up by {offset.z:F0} m");
+            Plugin.Log.LogInfo($"[Rounds] {unit.name}: {moved} spawn pool lines moved up by {offset.z:F0} m");
         }
     }
 
     public static Vector3 LiftOf(Transform t)
     {
-        Vector3 value;
         // The nearest lifted ancestor decides, and an unlifted hierarchy yields zero.
         while (t != null)
         {
-            if (LiftedUnits.TryGetValue(t, out value))
+            if (LiftedUnits.TryGetValue(t, out Vector3 lift))
             {
-                return value;
+                return lift;
             }
             t = t.parent;
         }
@@ -274,54 +269,52 @@ internal static class Stack
         }
         // The shared profile is cloned so its values stay untouched. The name is kept, and the
         // clone is recorded so Reset can destroy it.
-        DayNightProfile dayNightProfile = UnityEngine.Object.Instantiate(p);
-        dayNightProfile.name = p.name;
-        foreach (ShaderParameters item in (dayNightProfile.globalShaderFloats ?? Array.Empty<ShaderParameters>()).Concat(dayNightProfile.globalStaticShaderFloats ?? Array.Empty<ShaderParameters>()))
+        DayNightProfile lifted = UnityEngine.Object.Instantiate(p);
+        lifted.name = p.name;
+        foreach (ShaderParameters item in (lifted.globalShaderFloats ?? Array.Empty<ShaderParameters>()).Concat(lifted.globalStaticShaderFloats ?? Array.Empty<ShaderParameters>()))
         {
             if (HeightFog(item))
             {
                 item.paramValue += offset.y;
             }
         }
-        LiftedSkies[dayNightProfile] = p;
+        LiftedSkies[lifted] = p;
         Plugin.Log.LogInfo($"[Rounds] sky {p.name}: height fog lifted by {offset.y:F0} m");
-        return dayNightProfile;
+        return lifted;
     }
 
     public static void RecordHomes(MapHandler mh)
     {
-        FogSphereOrigin[] array = UnityEngine.Object.FindObjectsByType<FogSphereOrigin>(FindObjectsInactive.Include, FindObjectsSortMode.None);
-        for (int i = 0; i < array.Length; i++)
+        foreach (FogSphereOrigin origin in UnityEngine.Object.FindObjectsByType<FogSphereOrigin>(FindObjectsInactive.Include, FindObjectsSortMode.None))
         {
             // Homes are captured only the first time an object is seen, so calling this after
             // objects have moved keeps their unmoved positions.
-            if (!NativeFog.ContainsKey(array[i]))
+            if (!NativeFog.ContainsKey(origin))
             {
-                NativeFog[array[i]] = new FogStart
+                NativeFog[origin] = new FogStart
                 {
-                    Position = array[i].transform.position,
-                    Height = array[i].moveOnHeight,
-                    Forward = array[i].moveOnForward
+                    Position = origin.transform.position,
+                    Height = origin.moveOnHeight,
+                    Forward = origin.moveOnForward
                 };
             }
         }
         foreach (MapHandler.MapSegment segment in mh.segments)
         {
-            GameObject[] array2 = new GameObject[2] { segment?.wallNext, segment?.wallPrevious };
-            for (int j = 0; j < array2.Length; j++)
+            foreach (GameObject wall in new[] { segment?.wallNext, segment?.wallPrevious })
             {
-                if (!(array2[j] == null) && !NativeWalls.ContainsKey(array2[j].transform))
+                if (wall != null && !NativeWalls.ContainsKey(wall.transform))
                 {
-                    NativeWalls[array2[j].transform] = array2[j].transform.position;
+                    NativeWalls[wall.transform] = wall.transform.position;
                 }
             }
         }
         FogCutoutHandler fogCutoutHandler = UnityEngine.Object.FindFirstObjectByType<FogCutoutHandler>(FindObjectsInactive.Include);
-        if (!(fogCutoutHandler == null) && fogCutoutHandler.cutoutZones != null)
+        if (fogCutoutHandler != null && fogCutoutHandler.cutoutZones != null)
         {
             foreach (FogCutoutZone fogCutoutZone in fogCutoutHandler.cutoutZones)
             {
-                if (!(fogCutoutZone == null) && !NativeCutouts.ContainsKey(fogCutoutZone.transform))
+                if (fogCutoutZone != null && !NativeCutouts.ContainsKey(fogCutoutZone.transform))
                 {
                     NativeCutouts[fogCutoutZone.transform] = fogCutoutZone.transform.position;
                 }
@@ -331,37 +324,37 @@ internal static class Stack
 
     public static void Follow(Round r, bool prime = false)
     {
-        OrbFogHandler instance = Zorro.Core.Singleton<OrbFogHandler>.Instance;
-        FogSphereOrigin[] array = ((instance != null) ? Origins(instance) : null);
+        OrbFogHandler fog = Zorro.Core.Singleton<OrbFogHandler>.Instance;
+        FogSphereOrigin[] origins = fog != null ? Origins(fog) : null;
         // If the slot has no fog origin, the fog is left where it is.
-        FogSphereOrigin fogSphereOrigin = ((array != null && r.Slot < array.Length) ? array[r.Slot] : null);
-        if (fogSphereOrigin != null)
+        FogSphereOrigin origin = origins != null && r.Slot < origins.Length ? origins[r.Slot] : null;
+        if (origin != null)
         {
             // An origin not captured by RecordHomes takes its current position as home.
-            if (!NativeFog.TryGetValue(fogSphereOrigin, out var value))
+            if (!NativeFog.TryGetValue(origin, out var home))
             {
-                NativeFog[fogSphereOrigin] = value = new FogStart
+                NativeFog[origin] = home = new FogStart
                 {
-                    Position = fogSphereOrigin.transform.position,
-                    Height = fogSphereOrigin.moveOnHeight,
-                    Forward = fogSphereOrigin.moveOnForward
+                    Position = origin.transform.position,
+                    Height = origin.moveOnHeight,
+                    Forward = origin.moveOnForward
                 };
             }
             // The fog origin's home is kept apart from its current position, so repeated calls
             // never stack offsets. For example, with home z 100 and an Offset.z of 50 it lands at
             // 150 every time. Only the position gets FogShift. moveOnHeight and moveOnForward
             // follow Offset alone.
-            fogSphereOrigin.transform.position = value.Position + r.Offset + r.FogShift;
-            fogSphereOrigin.moveOnHeight = value.Height + r.Offset.y;
-            fogSphereOrigin.moveOnForward = value.Forward + r.Offset.z;
+            origin.transform.position = home.Position + r.Offset + r.FogShift;
+            origin.moveOnHeight = home.Height + r.Offset.y;
+            origin.moveOnForward = home.Forward + r.Offset.z;
         }
-        MapHandler instance2 = Zorro.Core.Singleton<MapHandler>.Instance;
-        if (instance2 != null && r.Slot < instance2.segments.Length)
+        MapHandler map = Zorro.Core.Singleton<MapHandler>.Instance;
+        if (map != null && r.Slot < map.segments.Length)
         {
             // wallNext takes the same extra FogShift as the fog origin, while wallPrevious below
             // follows only the section offset.
-            Place(instance2.segments[r.Slot].wallNext, r.Offset + r.FogShift);
-            Place(instance2.segments[r.Slot].wallPrevious, r.Offset);
+            Place(map.segments[r.Slot].wallNext, r.Offset + r.FogShift);
+            Place(map.segments[r.Slot].wallPrevious, r.Offset);
         }
         // A priming call moves fog and walls but leaves the cutout zones and their index alone.
         if (!prime)
@@ -377,19 +370,16 @@ internal static class Stack
         {
             return;
         }
-        FogCutoutZone[] cutoutZones = fogCutoutHandler.cutoutZones;
-        Vector3 value;
-        foreach (FogCutoutZone fogCutoutZone in cutoutZones)
+        foreach (FogCutoutZone fogCutoutZone in fogCutoutHandler.cutoutZones)
         {
-            Transform zone;
-            if (!(fogCutoutZone == null))
+            if (fogCutoutZone != null)
             {
-                zone = fogCutoutZone.transform;
-                if (!NativeCutouts.TryGetValue(zone, out value))
+                Transform zone = fogCutoutZone.transform;
+                if (!NativeCutouts.TryGetValue(zone, out Vector3 home))
                 {
-                    NativeCutouts[zone] = value = fogCutoutZone.transform.position;
+                    NativeCutouts[zone] = home = fogCutoutZone.transform.position;
                 }
-                fogCutoutZone.transform.position = value + r.Offset;
+                fogCutoutZone.transform.position = home + r.Offset;
             }
         }
         // The slot is clamped to the last cutout zone, so a slot past the end reuses the final
@@ -405,18 +395,18 @@ internal static class Stack
 
     public static void WallsOff(int slot)
     {
-        MapHandler instance = Zorro.Core.Singleton<MapHandler>.Instance;
-        if (instance == null || slot >= instance.segments.Length)
+        MapHandler map = Zorro.Core.Singleton<MapHandler>.Instance;
+        if (map == null || slot >= map.segments.Length)
         {
             return;
         }
-        if (instance.segments[slot].wallNext != null)
+        if (map.segments[slot].wallNext != null)
         {
-            instance.segments[slot].wallNext.SetActive(value: false);
+            map.segments[slot].wallNext.SetActive(false);
         }
-        if (instance.segments[slot].wallPrevious != null)
+        if (map.segments[slot].wallPrevious != null)
         {
-            instance.segments[slot].wallPrevious.SetActive(value: false);
+            map.segments[slot].wallPrevious.SetActive(false);
         }
     }
 
@@ -440,22 +430,21 @@ internal static class Stack
         {
             return null;
         }
-        using GroundProbe groundProbe = new GroundProbe(root.GetComponentsInChildren<Collider>(includeInactive: true), at, reach);
+        using GroundProbe probe = new GroundProbe(root.GetComponentsInChildren<Collider>(includeInactive: true), at, reach);
         // Casting from 30 above down 80 covers the same band Near accepts, from 50 below to 30
         // above at.y. It returns null when no clone lies under the point.
-        float? num = groundProbe.Height(at.x, at.z, at.y + above, above + 50f);
-        if (!num.HasValue)
+        float? height = probe.Height(at.x, at.z, at.y + above, above + 50f);
+        if (!height.HasValue)
         {
             return null;
         }
-        return new Vector3(at.x, num.Value, at.z);
+        return new Vector3(at.x, height.Value, at.z);
     }
 
     public static bool BoxOf(Collider c, out Bounds box)
     {
-        box = default(Bounds);
+        box = default;
         Bounds bounds;
-        Matrix4x4 matrix4x;
         switch (c)
         {
             case MeshCollider mc when mc.sharedMesh != null:
@@ -475,22 +464,21 @@ internal static class Stack
             default:
                 return false;
         }
-        matrix4x = c.transform.localToWorldMatrix;
-        box = new Bounds(matrix4x.MultiplyPoint3x4(bounds.center), Vector3.zero);
+        Matrix4x4 toWorld = c.transform.localToWorldMatrix;
+        box = new Bounds(toWorld.MultiplyPoint3x4(bounds.center), Vector3.zero);
         // The eight corners of the local box are transformed to give a world-axis-aligned box that
         // holds a rotated or scaled collider.
         for (int i = 0; i < 8; i++)
         {
-            Vector3 vector = bounds.extents;
-            box.Encapsulate(matrix4x.MultiplyPoint3x4(bounds.center + new Vector3((((i & 1) == 0) ? (-vector.x) : vector.x), (((i & 2) == 0) ? (-vector.y) : vector.y), (((i & 4) == 0) ? (-vector.z) : vector.z))));
+            Vector3 extents = bounds.extents;
+            box.Encapsulate(toWorld.MultiplyPoint3x4(bounds.center + new Vector3((i & 1) == 0 ? -extents.x : extents.x, (i & 2) == 0 ? -extents.y : extents.y, (i & 4) == 0 ? -extents.z : extents.z)));
         }
         return true;
     }
 
     private static bool Near(Collider c, Vector3 at, float reach)
     {
-        Bounds box;
-        if (!BoxOf(c, out box))
+        if (!BoxOf(c, out Bounds box))
         {
             return false;
         }
@@ -501,42 +489,41 @@ internal static class Stack
         }
         // This is the horizontal gap from at to the box on each axis, and it is 0 inside the box.
         // For gaps 3 and 4 the distance is 5, which passes for reach 5.
-        float a = Mathf.Max(0f, Mathf.Max(box.min.x - at.x, at.x - box.max.x));
-        float a2 = Mathf.Max(0f, Mathf.Max(box.min.z - at.z, at.z - box.max.z));
-        return a * a + a2 * a2 <= reach * reach;
+        float dx = Mathf.Max(0f, Mathf.Max(box.min.x - at.x, at.x - box.max.x));
+        float dz = Mathf.Max(0f, Mathf.Max(box.min.z - at.z, at.z - box.max.z));
+        return dx * dx + dz * dz <= reach * reach;
     }
 
     [HarmonyPrefix]
     [HarmonyPatch(typeof(MountainProgressHandler), "CheckReached")]
     private static bool Reached(MountainProgressHandler __instance, MountainProgressHandler.ProgressPoint point, ref bool __result)
     {
-        Round currentRound = RunDirector.CurrentRound;
-        if (currentRound == null)
+        Round round = RunDirector.CurrentRound;
+        if (round == null)
         {
             return true;
         }
         // While a round runs, the original check is always skipped. Points other than the summit
         // and the current slot are never reached.
         __result = false;
-        Character localCharacter = Character.localCharacter;
-        MountainProgressHandler.ProgressPoint[] progressPoints = __instance.progressPoints;
-        int num = Array.IndexOf(progressPoints, point);
-        bool flag = num == progressPoints.Length - 1;
+        Character me = Character.localCharacter;
+        int index = Array.IndexOf(__instance.progressPoints, point);
+        bool summit = index == __instance.progressPoints.Length - 1;
         // A missing or dead local character, or a point without a transform, counts as not
         // reached.
-        if (localCharacter == null || localCharacter.data.dead || point.transform == null)
+        if (me == null || me.data.dead || point.transform == null)
         {
             return false;
         }
-        if (flag)
+        if (summit)
         {
             // The summit counts only in the last round, once the character passes the peak line.
-            __result = currentRound.Last && localCharacter.Center.z > PeakLine(currentRound);
+            __result = round.Last && me.Center.z > PeakLine(round);
         }
-        else if (num == currentRound.Slot)
+        else if (index == round.Slot)
         {
             // The character's z minus the section's lift is compared with the point's unlifted z.
-            __result = localCharacter.Center.z - currentRound.Offset.z > point.transform.position.z;
+            __result = me.Center.z - round.Offset.z > point.transform.position.z;
         }
         return false;
     }
@@ -545,21 +532,21 @@ internal static class Stack
     [HarmonyPatch(typeof(MountainProgressHandler), "IsAtPeak", typeof(Vector3))]
     private static bool AtPeak(Vector3 position, ref bool __result)
     {
-        Round currentRound = RunDirector.CurrentRound;
-        if (currentRound == null)
+        Round round = RunDirector.CurrentRound;
+        if (round == null)
         {
             return true;
         }
         // Without a round the original IsAtPeak runs; otherwise only the last round can be at the
         // peak.
-        __result = currentRound.Last && position.z > PeakLine(currentRound);
+        __result = round.Last && position.z > PeakLine(round);
         return false;
     }
 
     public static float PeakLine(Round r)
     {
         // With no statue the line is float.MaxValue, so the peak can never be reached.
-        if (!(r.Statue != null))
+        if (r.Statue == null)
         {
             return float.MaxValue;
         }
@@ -568,28 +555,27 @@ internal static class Stack
 
     public static void MeasurePeakLine(GameObject todayTop)
     {
-        MountainProgressHandler instance = Zorro.Core.Singleton<MountainProgressHandler>.Instance;
-        Peak.ScoutStatue scoutStatue = (todayTop != null) ? todayTop.GetComponentInChildren<Peak.ScoutStatue>(includeInactive: true) : null;
-        MountainProgressHandler.ProgressPoint progressPoint = null;
-        if (instance != null && instance.progressPoints != null)
+        MountainProgressHandler progress = Zorro.Core.Singleton<MountainProgressHandler>.Instance;
+        Peak.ScoutStatue statue = todayTop != null ? todayTop.GetComponentInChildren<Peak.ScoutStatue>(includeInactive: true) : null;
+        MountainProgressHandler.ProgressPoint peakPoint = null;
+        if (progress != null && progress.progressPoints != null)
         {
-            MountainProgressHandler.ProgressPoint[] progressPoints = instance.progressPoints;
-            foreach (MountainProgressHandler.ProgressPoint progressPoint2 in progressPoints)
+            foreach (MountainProgressHandler.ProgressPoint point in progress.progressPoints)
             {
                 // The last Peak-biome progress point in the array is the one used.
-                if (progressPoint2 != null && progressPoint2.transform != null && progressPoint2.biome == Biome.BiomeType.Peak)
+                if (point != null && point.transform != null && point.biome == Biome.BiomeType.Peak)
                 {
-                    progressPoint = progressPoint2;
+                    peakPoint = point;
                 }
             }
         }
         // If either the statue or a Peak point is missing, the previous distance is kept, starting
         // at 137.
-        if (!(scoutStatue == null) && progressPoint != null)
+        if (statue != null && peakPoint != null)
         {
             // This is the z distance from the Peak progress point to the statue. PeakLine later
             // subtracts it from the statue's z.
-            PeakLineBeforeStatue = scoutStatue.transform.position.z - progressPoint.transform.position.z;
+            PeakLineBeforeStatue = statue.transform.position.z - peakPoint.transform.position.z;
         }
     }
 }
