@@ -57,16 +57,16 @@ internal static class CampLab
             if (!v.Campfire) continue;
             var fire = v.Campfire.GetComponentInChildren<Campfire>(true);
             if (!fire) continue;
-            var ff = fire.transform.position;
-            Note($"== {v.Id} slot {v.Slot}: {MapDump.Path(v.Campfire.transform)}, fire {MapDump.Path(fire.transform)} at {ff:F1}, forward {fire.transform.forward:F2}");
-            Walk(v.Campfire.transform, v.Campfire.transform, ff, 0, Note);
+            var firePos = fire.transform.position;
+            Note($"== {v.Id} slot {v.Slot}: {MapDump.Path(v.Campfire.transform)}, fire {MapDump.Path(fire.transform)} at {firePos:F1}, forward {fire.transform.forward:F2}");
+            Walk(v.Campfire.transform, v.Campfire.transform, firePos, 0, Note);
             // every sample here is relative to this fire (cast down from three
             // metres above its own height), so one fire's findings never
             // answer for another's
-            var root = Probe.Of(v.Campfire, ff, 30f);
-            var ground = Probe.Of(v.Parent, ff, 30f);
+            var root = Probe.Of(v.Campfire, firePos, 30f);
+            var ground = Probe.Of(v.Parent, firePos, 30f);
             Note($"  ground around the fire (rel. height; root piece / biome below), {root.Count} root and {ground.Count} biome colliders near:");
-            Note("  centre: root " + root.Text(ff, ff, true) + " / below " + ground.Text(ff, ff, true));
+            Note("  centre: root " + root.Text(firePos, firePos, true) + " / below " + ground.Text(firePos, firePos, true));
             for (var k = 0; k < 8; k++)
             {
                 // Eight headings 45 degrees apart, k = 0 along +x and k = 2 along +z; the label
@@ -77,8 +77,8 @@ internal static class CampLab
                 {
                     // Offsets are horizontal only; the height used for the ray comes from the
                     // fire, not from this spot.
-                    var spot = ff + new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a)) * r;
-                    line.Add($"{r:F0}m {root.Text(spot, ff)} / {ground.Text(spot, ff, false)}");
+                    var spot = firePos + new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a)) * r;
+                    line.Add($"{r:F0}m {root.Text(spot, firePos)} / {ground.Text(spot, firePos, false)}");
                 }
                 Note($"  {new[] { "+x", "+x+z", "+z", "-x+z", "-x", "-x-z", "-z", "+x-z" }[k],-5} " + string.Join(" | ", line));
             }

@@ -52,11 +52,11 @@ internal static class ChainLab
         foreach (var r in RoundTable.Rounds.Where(x => x.Unit != null && x.Source != "today"))
             note($"  singletons in {r.Id} copy: " + string.Join(", ", CopyFixups.Singletons(r.Unit)));
 
-        var mh0 = Singleton<MapHandler>.Instance;
+        var map = Singleton<MapHandler>.Instance;
 
         void Walls(Round round, Round prev)
         {
-            var seg = mh0.segments[round.Slot];
+            var seg = map.segments[round.Slot];
             var startFire = prev.EndCamp.GetComponentInChildren<Campfire>(true).transform.position;
             var endFire = round.EndCamp != null ? round.EndCamp.GetComponentInChildren<Campfire>(true) : null;
             if (seg.wallNext != null && endFire != null)
@@ -73,8 +73,8 @@ internal static class ChainLab
                       $"fog wall behind: on {seg.wallPrevious.activeInHierarchy}, {startFire.z - w.z:F0} m before the start campfire, its middle {w.y - startFire.y:F0} m above it");
             }
             var others = new List<string>();
-            for (int k = 0; k < mh0.segments.Length; k++)
-                foreach (var wall in new[] { mh0.segments[k].wallNext, mh0.segments[k].wallPrevious })
+            for (int k = 0; k < map.segments.Length; k++)
+                foreach (var wall in new[] { map.segments[k].wallNext, map.segments[k].wallPrevious })
                     if (wall != null && wall != seg.wallNext && wall != seg.wallPrevious && wall.activeInHierarchy)
                         others.Add($"{MapDump.Path(wall.transform)} at {wall.transform.position:F0}");
             check(others.Count == 0, "no other fog wall on" + (others.Count > 0 ? ": " + string.Join("; ", others) : ""));
@@ -229,10 +229,10 @@ internal static class ChainLab
             check(r.Content == null || r.Content.activeInHierarchy, $"content {r.Content?.name} active");
             // The last round on slot 4 is also accepted by the second clause, which repeats the
             // first test with slot 4 in place of the round's slot.
-            check(mh0.segments[r.Slot].segmentParent == r.Content
-                  || (i == RoundTable.Rounds.Count - 1 && r.Slot == 4 && mh0.segments[4].segmentParent == r.Content),
+            check(map.segments[r.Slot].segmentParent == r.Content
+                  || (i == RoundTable.Rounds.Count - 1 && r.Slot == 4 && map.segments[4].segmentParent == r.Content),
                   "segment table points at the round's content");
-            check(mh0.segments[r.Slot].biome == r.Biome, $"segment biome {mh0.segments[r.Slot].biome}");
+            check(map.segments[r.Slot].biome == r.Biome, $"segment biome {map.segments[r.Slot].biome}");
             var endLight = r.Light != null ? r.Light : todayLight;
             var curLight = LightVolume.Instance();
             check(curLight == endLight, $"light grid {(curLight == todayLight ? "today's" : curLight?.name)}, offset {curLight?.gridOffset:F1}");
@@ -256,7 +256,7 @@ internal static class ChainLab
             }
             Shots.Shot($"r{i:00}_{r.Id}_player", Camera.main.transform.position,
                        Camera.main.transform.position + Camera.main.transform.forward * 10f);
-            Overview(i, r, mh0);
+            Overview(i, r, map);
             foreach (var e in Effects(r, me)) note("  effects " + e);
             // Round 0 has no earlier campfire, so it starts where the scout stood when the test
             // began.
@@ -268,7 +268,7 @@ internal static class ChainLab
                       ? r.EndCamp.GetComponentInChildren<Campfire>(true).transform.position
                       : RoundTable.SummitOf(r.Content) ?? start;
             var who = r.Custom != null ? "custom"
-                      : r.Source.StartsWith("today") ? mh0.gameObject.scene.name
+                      : r.Source.StartsWith("today") ? map.gameObject.scene.name
                       : r.Source;
             if (Plugin.DevParity.Value)
                 yield return Parity.Sample(t, new Parity.Stage {
@@ -288,10 +288,10 @@ internal static class ChainLab
                 var peak = Singleton<PeakHandler>.Instance;
                 check(peak != null && r.Content != null && peak.transform.IsChildOf(r.Content.transform),
                       $"PeakHandler is the last biome's: {(peak != null ? MapDump.Path(peak.transform) : "none")}");
-                check(mh0.segments[3].segmentParent != null
-                      && mh0.segments[3].segmentParent.transform.parent != null
+                check(map.segments[3].segmentParent != null
+                      && map.segments[3].segmentParent.transform.parent != null
                       && r.Unit != null
-                      && mh0.segments[3].segmentParent.transform.IsChildOf(r.Unit.transform),
+                      && map.segments[3].segmentParent.transform.IsChildOf(r.Unit.transform),
                       "slot 3 points into the last biome's object (the Nadir jump hides it)");
                 var progress = Singleton<MountainProgressHandler>.Instance;
                 if (statue != null && progress != null)
@@ -310,7 +310,7 @@ internal static class ChainLab
                                    me.Center - Forward(r) * 40f - Vector3.up * 25f);
                         note($"  the summit at {summit.Value.y:F0} m");
                         yield return nadir
-                            ? Parity.NadirTest(t, statue, mh0.gameObject.scene.name, r.Unit, check, note, null, dead)
+                            ? Parity.NadirTest(t, statue, map.gameObject.scene.name, r.Unit, check, note, null, dead)
                             : Parity.FlareTest(t, summit.Value, check, note);
                     }
                 }
@@ -693,12 +693,12 @@ internal static class ChainLab
     /// <summary>The notice Lost City shows, with the seconds it has left when known.</summary>
     private static string LostCityNotice()
     {
-        const string T = "LostCity.Game.Handshake";
+        const string Handshake = "LostCity.Game.Handshake";
         // Read by reflection so the report works whether the other mod is loaded or not; a missing
         // type or field gives null.
-        var text = AccessTools.Field(AccessTools.TypeByName(T), "_notice")?.GetValue(null) as string;
+        var text = AccessTools.Field(AccessTools.TypeByName(Handshake), "_notice")?.GetValue(null) as string;
         if (text == null) return null;
-        var count = AccessTools.Field(AccessTools.TypeByName(T), "_noticeUntil")?.GetValue(null);
+        var count = AccessTools.Field(AccessTools.TypeByName(Handshake), "_noticeUntil")?.GetValue(null);
         // The seconds left are shown only when the end time is a float.
         return count is float until
             ? $"\"{text}\" ({Mathf.Max(0f, until - Time.unscaledTime):0} s left)"

@@ -51,17 +51,17 @@ internal sealed class DevKeys : MonoBehaviour
         }
         var tools = lc.Instance.GetType().Assembly.GetType("LostCity.Dev.PlayTools");
         yield return new WaitForSecondsRealtime(2f);
-        if (!Plugin.DevNadirKit.Value) Gd("GiveJetpack"); // the Nadir kit's backpack already takes the back
+        if (!Plugin.DevNadirKit.Value) Give("GiveJetpack"); // the Nadir kit's backpack already takes the back
         yield return new WaitForSecondsRealtime(1.5f);
-        Gd("GiveLantern");
-        Gd("GiveFood");
+        Give("GiveLantern");
+        Give("GiveFood");
         yield return new WaitForSecondsRealtime(1.5f);
-        Gd("GiveChainLauncher");
+        Give("GiveChainLauncher");
         Plugin.Log.LogInfo($"Play kit given: {(Plugin.DevNadirKit.Value ? "" : "jetpack, ")}lantern, food, chain launcher.");
 
         // Each call is guarded alone, so one failure doesn't stop the rest; a reflected call's
         // error arrives wrapped, hence InnerException first.
-        void Gd(string m) { try { AccessTools.Method(tools, m)?.Invoke(null, null); } catch (System.Exception e) { Plugin.Log.LogWarning($"Play kit: {m} failed (is Lost City's developer config there?): {e.InnerException?.Message ?? e.Message}"); } }
+        void Give(string m) { try { AccessTools.Method(tools, m)?.Invoke(null, null); } catch (System.Exception e) { Plugin.Log.LogWarning($"Play kit: {m} failed (is Lost City's developer config there?): {e.InnerException?.Message ?? e.Message}"); } }
     }
 
     /// <summary>Hand the local player a backpack (the shortest-named plain backpack in Items) with 4 copies of the first hostile amulet (lowest amuletIndex from 0 to 3). Returns the amulet's name, or null. Dev only.</summary>

@@ -20,11 +20,11 @@ internal static class DonorLab
     /// Static field reached by reflection. If the field is not found, Get returns null and Set does
     /// nothing.
     /// </summary>
-    private static readonly FieldInfo_ LightInstance = new(typeof(LightVolume), "instance");
-    private sealed class FieldInfo_
+    private static readonly StaticField LightInstance = new(typeof(LightVolume), "instance");
+    private sealed class StaticField
     {
         private readonly FieldInfo _f;
-        public FieldInfo_(Type t, string name) { _f = AccessTools.Field(t, name); }
+        public StaticField(Type t, string name) { _f = AccessTools.Field(t, name); }
         public object Get() => _f?.GetValue(null);
         public void Set(object v) => _f?.SetValue(null, v);
     }
@@ -43,11 +43,11 @@ internal static class DonorLab
             // ray, then lifted 1.5 so it sits where a player would stand. When nothing is hit, the
             // straight-line point is used.
             if (Physics.Raycast(p + Vector3.up * 300f, Vector3.down, out var hit, 800f)) p = hit.point + Vector3.up * 1.5f;
-            float sa, sb_;
+            float todayAlpha, donorAlpha;
             // A sample that throws shows up as NaN in the report and does not end the run.
-            try { sa = a.SamplePositionAlpha(p, false); } catch { sa = float.NaN; }
-            try { sb_ = b.SamplePositionAlpha(p, false); } catch { sb_ = float.NaN; }
-            sb.AppendFormat(" {0:F2}/{1:F2}", sa, sb_);
+            try { todayAlpha = a.SamplePositionAlpha(p, false); } catch { todayAlpha = float.NaN; }
+            try { donorAlpha = b.SamplePositionAlpha(p, false); } catch { donorAlpha = float.NaN; }
+            sb.AppendFormat(" {0:F2}/{1:F2}", todayAlpha, donorAlpha);
         }
         note(sb.ToString());
     }
@@ -120,13 +120,13 @@ internal static class DonorLab
         // copy with Transform.Find. Relative returns an empty string when the parent is the biome
         // object itself.
         string parentPath = Relative(src.transform, donorSeg._segmentParent.transform);
-        var ci = donorSeg._segmentCampfire;
+        var donorFire = donorSeg._segmentCampfire;
         // The campfire may sit inside the biome object or outside it; outside, it is copied on its own.
-        bool floats = ci != null && ci.transform.IsChildOf(src.transform);
-        string campfirePath = floats ? Relative(src.transform, ci.transform) : null;
+        bool inside = donorFire != null && donorFire.transform.IsChildOf(src.transform);
+        string campfirePath = inside ? Relative(src.transform, donorFire.transform) : null;
         // Only a campfire outside the biome object is copied on its own, with the same ViewIds as
         // the other copies.
-        GameObject extraFire = campfirePath == null && ci != null ? donor.Copy(ci, ids) : null;
+        GameObject extraFire = campfirePath == null && donorFire != null ? donor.Copy(donorFire, ids) : null;
         GameObject copyLight = donor.Light != null ? donor.Copy(donor.Light.gameObject, ids) : null;
         // Copies use view IDs counting down from MAX_VIEW_IDS - 1 to ids.Lowest.
         note($"copied in {sw.ElapsedMilliseconds} ms; view IDs {ids.Lowest}..{PhotonNetwork.MAX_VIEW_IDS - 1} ({PhotonNetwork.MAX_VIEW_IDS - ids.Lowest} views)");

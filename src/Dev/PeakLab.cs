@@ -22,31 +22,31 @@ internal static class PeakLab
         // Each line goes both to the driver's notes and to the report, so what the driver shows
         // and the file always match.
         StringBuilder sb = new();
-        void N(string s) { t.Note(s); sb.AppendLine(s); }
+        void Note(string s) { t.Note(s); sb.AppendLine(s); }
 
         MapHandler map = Singleton<MapHandler>.Instance;
-        N($"island {map.gameObject.scene.name}, biomes {string.Join(",", map.biomes)}");
-        N($"memory: Unity reserved {Profiler.GetTotalReservedMemoryLong() / (1024 * 1024)} MB, " +
+        Note($"island {map.gameObject.scene.name}, biomes {string.Join(",", map.biomes)}");
+        Note($"memory: Unity reserved {Profiler.GetTotalReservedMemoryLong() / (1024 * 1024)} MB, " +
           $"allocated {Profiler.GetTotalAllocatedMemoryLong() / (1024 * 1024)} MB, " +
           $"managed {GC.GetTotalMemory(false) / (1024 * 1024)} MB; " +
           $"{UnityEngine.Object.FindObjectsByType<Renderer>(FindObjectsInactive.Include, FindObjectsSortMode.None).Length} renderers in the scene");
         foreach (PeakHandler h in UnityEngine.Object.FindObjectsByType<PeakHandler>(
                      FindObjectsInactive.Include, FindObjectsSortMode.None))
-            N($"PeakHandler {MapDump.Path(h.transform)} at {h.transform.position:F1} active {h.gameObject.activeInHierarchy}; " +
+            Note($"PeakHandler {MapDump.Path(h.transform)} at {h.transform.position:F1} active {h.gameObject.activeInHierarchy}; " +
               $"peakSequence {MapDump.Path(h.peakSequence?.transform)} at {h.peakSequence?.transform.position:F1}");
         foreach (Peak.ScoutStatue st in UnityEngine.Object.FindObjectsByType<Peak.ScoutStatue>(
                      FindObjectsInactive.Include, FindObjectsSortMode.None))
-            N($"ScoutStatue {MapDump.Path(st.transform)} at {st.transform.position:F1}");
+            Note($"ScoutStatue {MapDump.Path(st.transform)} at {st.transform.position:F1}");
         MountainProgressHandler progress = Singleton<MountainProgressHandler>.Instance;
         if (progress != null)
             foreach (MountainProgressHandler.ProgressPoint p in progress.progressPoints)
-                N($"progress point {p.title} biome {p.biome} at {p.transform?.position:F1}");
-        N($"respawnThePeak {MapDump.Path(map.respawnThePeak)} at {map.respawnThePeak?.position:F1}");
+                Note($"progress point {p.title} biome {p.biome} at {p.transform?.position:F1}");
+        Note($"respawnThePeak {MapDump.Path(map.respawnThePeak)} at {map.respawnThePeak?.position:F1}");
         for (int i = 3; i <= 4; i++)
-            N($"segment {i}: parent {MapDump.Path(map.segments[i].segmentParent?.transform)} " +
+            Note($"segment {i}: parent {MapDump.Path(map.segments[i].segmentParent?.transform)} " +
               $"campfire {MapDump.Path(map.segments[i].segmentCampfire?.transform)}");
         foreach (Transform c in map.transform)
-            N($"map child {c.name} [{(c.gameObject.activeSelf ? "on" : "off")}] at {c.position:F1}");
+            Note($"map child {c.name} [{(c.gameObject.activeSelf ? "on" : "off")}] at {c.position:F1}");
         // The report is written before the jump so it holds the scene as it was loaded; it is
         // written again at the end with the statue, wall, fog and campfire lines added.
         MapDump.Write("peak_report.txt", sb.ToString());
@@ -71,7 +71,7 @@ internal static class PeakLab
                      FindObjectsInactive.Include, FindObjectsSortMode.None))
         {
             Vector3 p = st.transform.position;
-            N($"statue {si} active now {st.gameObject.activeInHierarchy}, forward {st.transform.forward:F2}");
+            Note($"statue {si} active now {st.gameObject.activeInHierarchy}, forward {st.transform.forward:F2}");
             // Eight metres in front of the statue and four up, looking at a point one metre above
             // its foot.
             Shots.Shot($"peak_statue_{si}", p + st.transform.forward * 8f + Vector3.up * 4f, p + Vector3.up);
@@ -79,7 +79,7 @@ internal static class PeakLab
             // straight down, where a look rotation with up as the up vector has no defined
             // heading.
             Shots.Shot($"peak_top_{si}", p + Vector3.up * 70f + st.transform.forward * 0.1f, p);
-            Summit(st.transform, N);
+            Summit(st.transform, Note);
             si++;
         }
 
@@ -88,7 +88,7 @@ internal static class PeakLab
             foreach ((string which, GameObject wall) in new[]
                      { ("next", map.segments[seg].wallNext), ("previous", map.segments[seg].wallPrevious) })
             {
-                if (wall == null) { N($"segment {seg} wall {which}: none"); continue; }
+                if (wall == null) { Note($"segment {seg} wall {which}: none"); continue; }
                 // The box starts from the first collider, not from the default bounds, which would
                 // pull the origin into every box; with no colliders it stays zero-sized at the
                 // origin.
@@ -96,7 +96,7 @@ internal static class PeakLab
                 int cc = 0;
                 foreach (Collider cd in wall.GetComponentsInChildren<Collider>(true))
                     if (cc++ == 0) b = cd.bounds; else b.Encapsulate(cd.bounds);
-                N($"segment {seg} wall {which}: {MapDump.Path(wall.transform)} self {wall.activeSelf} " +
+                Note($"segment {seg} wall {which}: {MapDump.Path(wall.transform)} self {wall.activeSelf} " +
                   $"in hierarchy {wall.activeInHierarchy} at {wall.transform.position:F1}, {cc} colliders " +
                   $"(trigger {wall.GetComponentsInChildren<Collider>(true).Count(c => c.isTrigger)}) " +
                   $"box {b.center:F0} size {b.size:F0}, renderers {wall.GetComponentsInChildren<Renderer>(true).Length}, " +
@@ -106,14 +106,14 @@ internal static class PeakLab
         // The fog origins.
         foreach (FogSphereOrigin fog in UnityEngine.Object.FindObjectsByType<FogSphereOrigin>(
                      FindObjectsInactive.Include, FindObjectsSortMode.None))
-            N($"fog origin {MapDump.Path(fog.transform)} at {fog.transform.position:F1}, size {fog.size:F0}, " +
+            Note($"fog origin {MapDump.Path(fog.transform)} at {fog.transform.position:F1}, size {fog.size:F0}, " +
               $"moves on height {fog.moveOnHeight:F0} / z {fog.moveOnForward:F0}, fog off {fog.disableFog}");
         // The fog cut-out zones.
         foreach (FogCutoutHandler fch in UnityEngine.Object.FindObjectsByType<FogCutoutHandler>(
                      FindObjectsInactive.Include, FindObjectsSortMode.None))
             for (int k = 0; k < fch.cutoutZones.Length; k++)
                 if (fch.cutoutZones[k] != null)
-                    N($"fog cut-out zone {k} {MapDump.Path(fch.cutoutZones[k].transform)} at " +
+                    Note($"fog cut-out zone {k} {MapDump.Path(fch.cutoutZones[k].transform)} at " +
                       $"{fch.cutoutZones[k].transform.position:F1}, min {fch.cutoutZones[k].min:F0} " +
                       $"max {fch.cutoutZones[k].max:F0} amount {fch.cutoutZones[k].amount:F2} " +
                       $"transition {fch.cutoutZones[k].transitionPoint:F0}");
@@ -121,12 +121,12 @@ internal static class PeakLab
         // Where each segment's end campfire is.
         for (int seg = 0; seg < map.segments.Length; seg++)
         {
-            GameObject g = map.segments[seg].segmentCampfire;
+            GameObject camp = map.segments[seg].segmentCampfire;
             // A missing campfire object or one without a Campfire component gives no line at all
             // rather than an error.
-            Campfire b = g != null ? g.GetComponentInChildren<Campfire>(true) : null;
-            if (b != null)
-                N($"segment {seg} end campfire {MapDump.Path(b.transform)} at {b.transform.position:F1}");
+            Campfire fire = camp != null ? camp.GetComponentInChildren<Campfire>(true) : null;
+            if (fire != null)
+                Note($"segment {seg} end campfire {MapDump.Path(fire.transform)} at {fire.transform.position:F1}");
         }
 
         // Rewriting the same file replaces the early report with the full one.

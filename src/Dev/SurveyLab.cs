@@ -85,16 +85,16 @@ internal static class SurveyLab
         Note("DayNightManager current " + d?.currentProfile?.name);
         // every profile in game, with the shader values each one sets
         foreach (var p in Resources.FindObjectsOfTypeAll<DayNightProfile>())
-            Note("profile " + p.name + ": floats " + JsonFloat(p.globalShaderFloats) + "; static " + JsonFloat(p.globalStaticShaderFloats) +
-                 "; animated " + JsonAnim(p.animatedGlobalShaderFloats));
+            Note("profile " + p.name + ": floats " + Floats(p.globalShaderFloats) + "; static " + Floats(p.globalStaticShaderFloats) +
+                 "; animated " + AnimatedFloats(p.animatedGlobalShaderFloats));
         MapDump.Write("survey_report.txt", sb.ToString());
     }
 
     internal static T[] All<T>() where T : Object => Object.FindObjectsByType<T>(FindObjectsInactive.Include, FindObjectsSortMode.None);
     internal static string Path(Component c) => MapDump.Path(c.transform);
-    internal static string JsonFloat(ShaderParameters[] a) =>
+    internal static string Floats(ShaderParameters[] a) =>
         a == null ? "" : string.Join(", ", a.Select(x => $"{x.parameter}={x.paramValue:F2}"));
-    internal static string JsonAnim(AnimatedShaderParameters[] a) =>
+    internal static string AnimatedFloats(AnimatedShaderParameters[] a) =>
         a == null ? "" : string.Join(", ", a.Select(x => $"{x.parameter}~[{x.paramValue.keys.Min(k => k.value):F2}..{x.paramValue.keys.Max(k => k.value):F2}]"));
 }
 #endif

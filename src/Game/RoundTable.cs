@@ -41,7 +41,7 @@ internal static class RoundTable
     }
 
     /// <summary>One build's working state: where parts start, what it made, what it changed.</summary>
-    private sealed class Build_
+    private sealed class Building
     {
         public readonly Dictionary<Round, Vector3> OwnStart = new();
         public readonly List<GameObject> Made = new();
@@ -60,7 +60,7 @@ internal static class RoundTable
         Ready = false;
         Error = null;
         Rounds.Clear();
-        var b = new Build_();
+        var b = new Building();
         Exception failed = null;
         // Steps are run inline so that an exception anywhere ends the build here, not in Unity.
         yield return AutoTestDriver.Safe(Steps(plan, b), e => failed = e);
@@ -74,7 +74,7 @@ internal static class RoundTable
         Busy = false;
     }
 
-    private static IEnumerator Steps(RunPlan plan, Build_ b)
+    private static IEnumerator Steps(RunPlan plan, Building b)
     {
         LoadProgress.BeginSetup();
         var map = b.Map = MapHandler.Instance;
@@ -213,7 +213,7 @@ internal static class RoundTable
     }
 
     /// <summary>A copy of today's object where it stood before any lift, with fresh view IDs.</summary>
-    private static GameObject CopyToday(Build_ b, GameObject original)
+    private static GameObject CopyToday(Building b, GameObject original)
     {
         bool active = original.activeSelf;
         var copy = Fixed(b, original, b.Home.Copy(original, b.Ids));
@@ -231,7 +231,7 @@ internal static class RoundTable
     }
 
     /// <summary>What every copy gets: pointed at today's map, its views and scripts set up, switched off.</summary>
-    private static GameObject Fixed(Build_ b, GameObject original, GameObject copy, bool underMap = true)
+    private static GameObject Fixed(Building b, GameObject original, GameObject copy, bool underMap = true)
     {
         CopyFixups.Apply(copy, b.Map);
         CopyFixups.RegisterViews(copy);
@@ -266,7 +266,7 @@ internal static class RoundTable
     }
 
     /// <summary>Loads a donor inert, copies every part its rounds take, and unloads it.</summary>
-    private static IEnumerator FromDonor(Build_ b, int level, List<Round> rounds)
+    private static IEnumerator FromDonor(Building b, int level, List<Round> rounds)
     {
         LoadProgress.Start("donor");
         DonorIsland island = null;
@@ -300,7 +300,7 @@ internal static class RoundTable
     }
 
     /// <summary>A custom biome builds its round on a stage at the end of the previous round.</summary>
-    private static IEnumerator Custom(Build_ b, Round r, Round prev, List<VariantPart> today, Vector3 ownStart, RunPlan plan)
+    private static IEnumerator Custom(Building b, Round r, Round prev, List<VariantPart> today, Vector3 ownStart, RunPlan plan)
     {
         LoadProgress.Start(r.Id);
         var part = today.FirstOrDefault(p => p.Slot == r.Slot)
@@ -344,7 +344,7 @@ internal static class RoundTable
     }
 
     /// <summary>A Kiln or Citadel: last, it leads to the Peak; otherwise a camp on its summit ends it.</summary>
-    private static IEnumerator Top(Build_ b, Round r, MapHandler map)
+    private static IEnumerator Top(Building b, Round r, MapHandler map)
     {
         if (r.Last)
         {
@@ -368,7 +368,7 @@ internal static class RoundTable
     }
 
     /// <summary>Today's objects as they were, so a failed build leaves a normal island.</summary>
-    private static void Remember(Build_ b, MapHandler map, List<VariantPart> today)
+    private static void Remember(Building b, MapHandler map, List<VariantPart> today)
     {
         foreach (var go in today.SelectMany(p => new[] { p.Unit, p.Parent, p.Campfire }).Where(go => go != null).Distinct())
             b.TodayState.Add((go, go.activeSelf));
@@ -379,7 +379,7 @@ internal static class RoundTable
             b.Segments.Add((s, s._segmentParent, s._segmentCampfire, s.hasVariant));
     }
 
-    private static void Undo(Build_ b)
+    private static void Undo(Building b)
     {
         foreach (var go in b.Made.Where(go => go != null)) Object.Destroy(go);
         foreach (var (unit, position) in b.TodayUnits.Where(x => x.Unit != null)) unit.transform.position = position;

@@ -101,7 +101,7 @@ internal sealed class SakuraBiome : ICustomBiome
         Physics.SyncTransforms();
 
         // The sky Sakura chooses while building is kept for the round.
-        var seam = new SeamImpl();
+        var chosen = new ChosenSky();
         object stage = Activator.CreateInstance(_stage);
         Set("Root", holder);
         Set("EndGroup", end);
@@ -110,7 +110,7 @@ internal sealed class SakuraBiome : ICustomBiome
         Set("End", end.GetComponentInChildren<Campfire>(true));
         Set("Seed", st.Seed);
         Set("Sky", track.Sky);
-        Set("SetSky", new Action<DayNightProfile>(p => seam.Sky = p));
+        Set("SetSky", new Action<DayNightProfile>(p => chosen.Sky = p));
         Set("OwnWeather", true);
         // The measuring runs with the shore and this slot set as the current state; both scopes
         // end before the build.
@@ -133,7 +133,7 @@ internal sealed class SakuraBiome : ICustomBiome
         st.Content = world.gameObject;
         st.EndCamp = end;
         // Falls back to the track's sky when Sakura picked none.
-        st.Sky = seam.Sky != null ? seam.Sky : track.Sky;
+        st.Sky = chosen.Sky != null ? chosen.Sky : track.Sky;
 
         void Set(string name, object value)
             => AccessTools.Field(_stage, name).SetValue(stage, value);
@@ -146,7 +146,7 @@ internal sealed class SakuraBiome : ICustomBiome
     /// </summary>
     public void Leave(Round r) => _here.Invoke(null, new object[] { false, true });
 
-    private sealed class SeamImpl
+    private sealed class ChosenSky
     {
         public DayNightProfile Sky;
     }

@@ -69,9 +69,9 @@ internal static class Titles {
         if (all.Count == 0) return null;
 
         // Slot 4 takes the biome's second point when there are several, the first otherwise.
-        var p2 = r.Slot == 4 && all.Count > 1 ? all[1] : all[0];
+        var pick = r.Slot == 4 && all.Count > 1 ? all[1] : all[0];
         return new MountainProgressHandler.ProgressPoint {
-            transform = o.transform, title = p2.title, clip = p2.clip, biome = p2.biome, achievement = p2.achievement,
+            transform = o.transform, title = pick.title, clip = pick.clip, biome = pick.biome, achievement = pick.achievement,
         };
     }
 }
