@@ -27,7 +27,7 @@ namespace BiomePicker
         public static string Name => "BiomePicker";
         public static string Version => "0.2.1";
         internal static Plugin Instance { get; private set; }
-        internal static ManualLogSource Log { get; private set; } = null;
+        internal static ManualLogSource Log { get; private set; }
         internal static Harmony Harmony { get; private set; }
 
         /// <summary>

@@ -3,8 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
-using BiomePicker;
-using BiomePicker.Dev;
 using BiomePicker.Game;
 using Photon.Pun;
 using TMPro;
@@ -12,21 +10,6 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using Zorro.Core;
 using Object = UnityEngine.Object;
-using GameObject = UnityEngine.GameObject;
-using Transform = UnityEngine.Transform;
-using Collider = UnityEngine.Collider;
-using MeshCollider = UnityEngine.MeshCollider;
-using BoxCollider = UnityEngine.BoxCollider;
-using SphereCollider = UnityEngine.SphereCollider;
-using CapsuleCollider = UnityEngine.CapsuleCollider;
-using MeshRenderer = UnityEngine.MeshRenderer;
-using Texture2D = UnityEngine.Texture2D;
-using Bounds = UnityEngine.Bounds;
-using Vector3 = UnityEngine.Vector3;
-using Quaternion = UnityEngine.Quaternion;
-using Debug = UnityEngine.Debug;
-using File = System.IO.File;
-using SceneManager = UnityEngine.SceneManagement.SceneManager;
 
 namespace BiomePicker.Dev;
 
@@ -83,7 +66,7 @@ public sealed class AutoTestDriver : MonoBehaviour
     /// nested enumerator the outermost iterator yields), and hand any exception
     /// to the caller instead of letting it vanish in FinishCoroutine.
     /// </summary>
-    internal static IEnumerator Safe(IEnumerator root, System.Action<Exception> onError)
+    internal static IEnumerator Safe(IEnumerator root, Action<Exception> onError)
     {
         // Keeps an explicit stack so a yielded IEnumerator is stepped inline while anything else,
         // such as a wait object, passes up to Unity.

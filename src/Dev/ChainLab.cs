@@ -240,7 +240,7 @@ internal static class ChainLab
             if (i > 0 && r.Slot < 4)
             {
                 var orb = Singleton<OrbFogHandler>.Instance;
-                var origin = orb != null && ChainLab.Origins(orb) is { } os && r.Slot < os.Length ? os[r.Slot] : null;
+                var origin = orb != null && Origins(orb) is { } os && r.Slot < os.Length ? os[r.Slot] : null;
                 float waited = Time.realtimeSinceStartup;
                 // Waits up to 90 s for both the fog's ID and its centre, within 1 m, to reach this
                 // slot's origin.
@@ -674,7 +674,7 @@ internal static class ChainLab
             var me = Character.localCharacter;
             var fog = Singleton<OrbFogHandler>.Instance;
             if (me == null || fog == null || fog.sphere == null) yield break;
-            float cold = me.refs.afflictions.currentStatuses[2]; // StatusType.Cold
+            float cold = me.refs.afflictions.currentStatuses[(int)CharacterAfflictions.STATUSTYPE.Cold];
             if (log.ColdBefore < 0) log.ColdBefore = cold;
             log.ColdMax = Mathf.Max(log.ColdMax, cold);
             if (me.data.isInFog) log.InFog += Time.deltaTime;
@@ -835,7 +835,7 @@ internal static class ChainLab
         foreach (var s in r.Unit.GetComponentsInChildren<HotSun>())
             yield return $"hot sun {Pos(s.bounds.center - h)} size {Pos(s.bounds.size)}";
         foreach (var l in r.Unit.GetComponentsInChildren<Lava>())
-            yield return $"{l.GetType().Name} {l.name} at {Pos((l.transform.position - h))}, bounds {Pos(((Bounds)AccessTools.Field(typeof(Lava), "bounds").GetValue(l)).center - h)} size {Pos(((Bounds)AccessTools.Field(typeof(Lava), "bounds").GetValue(l)).size)}";
+            yield return $"{l.GetType().Name} {l.name} at {Pos(l.transform.position - h)}, bounds {Pos(((Bounds)AccessTools.Field(typeof(Lava), "bounds").GetValue(l)).center - h)} size {Pos(((Bounds)AccessTools.Field(typeof(Lava), "bounds").GetValue(l)).size)}";
         foreach (var l in r.Unit.GetComponentsInChildren<LavaRising>())
             yield return $"rising {l.risingFieldType} from {(float)AccessTools.Field(typeof(LavaRising), "startHeight").GetValue(l) - h.y:F0} to {l.topTransform.position.y - h.y:F0}";
         // The live pool names say what the game is actually rolling on.
@@ -901,8 +901,8 @@ internal static class ChainLab
         // The tracker's list is read directly; dead entries are skipped and a missing list counts
         // as no items.
         int Items() => spawner == null ? 0
-            : HarmonyLib.Traverse.Create(spawner).Field("_spawnedItems").GetValue<List<PhotonView>>()?.Count(v => v != null) ?? 0;
-        string trackerWas = spawner == null ? "no" : HarmonyLib.Traverse.Create(spawner).Field("_spawnedItems").GetValue() == null ? "a half-made" : "the game's";
+            : Traverse.Create(spawner).Field("_spawnedItems").GetValue<List<PhotonView>>()?.Count(v => v != null) ?? 0;
+        string trackerWas = spawner == null ? "no" : Traverse.Create(spawner).Field("_spawnedItems").GetValue() == null ? "a half-made" : "the game's";
         int errors = 0;
         // Only errors and exceptions whose text or stack mention the statue's class count.
         void Log(string text, string stack, LogType type) { if (type == LogType.Exception || type == LogType.Error) if ((text + stack).Contains("RespawnChest")) errors++; }

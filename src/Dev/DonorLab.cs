@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Text;
+using BiomePicker.Game;
 using HarmonyLib;
 using Photon.Pun;
 using UnityEngine;
@@ -52,7 +53,7 @@ internal static class DonorLab
         note(sb.ToString());
     }
 
-    public static System.Collections.IEnumerator Run(AutoTestDriver t)
+    public static IEnumerator Run(AutoTestDriver t)
     {
         var sb = new StringBuilder();
         // Every note goes to the driver's log and also to the report written at the end.
@@ -60,9 +61,9 @@ internal static class DonorLab
 
         var map = Singleton<MapHandler>.Instance;
         var today = map.gameObject.scene;
-        int todayLevel = BiomePicker.Game.IslandCatalog.LevelOf(today.name);
-        note($"today: {today.name} (level {todayLevel}), code '{BiomePicker.Game.IslandCatalog.Code(todayLevel)}', {BiomePicker.Game.IslandCatalog.Count} islands in the catalog");
-        MapDump.Write("catalog.txt", string.Join("\n", BiomePicker.Game.IslandCatalog.Describe()));
+        int todayLevel = IslandCatalog.LevelOf(today.name);
+        note($"today: {today.name} (level {todayLevel}), code '{IslandCatalog.Code(todayLevel)}', {IslandCatalog.Count} islands in the catalog");
+        MapDump.Write("catalog.txt", string.Join("\n", IslandCatalog.Describe()));
         MapDump.Write("map_main.txt", MapDump.Describe(map, "today") + "\n" + MapDump.Roots(today));
         note($"lightmaps (baked): {LightmapSettings.lightmaps.Length}; light grid {Describe(LightVolume.Instance())}");
         ViewStats("today", note);
@@ -70,15 +71,15 @@ internal static class DonorLab
 
         // A negative configured level means no donor was chosen, and the catalog's most different
         // island is used instead.
-        int donorLevel = Plugin.DonorLevel.Value >= 0 ? Plugin.DonorLevel.Value : BiomePicker.Game.IslandCatalog.MostDifferent(todayLevel);
-        note($"donor: level {donorLevel} code '{BiomePicker.Game.IslandCatalog.Code(donorLevel)}' (bundle {BiomePicker.Game.IslandCatalog.BundleOf(donorLevel)}, today's bundle {BiomePicker.Game.IslandCatalog.BundleOf(todayLevel)})");
-        BiomePicker.Game.DonorIsland donor = null;
-        yield return BiomePicker.Game.DonorIsland.Load(Plugin.Harmony, donorLevel, d => donor = d);
+        int donorLevel = Plugin.DonorLevel.Value >= 0 ? Plugin.DonorLevel.Value : IslandCatalog.MostDifferent(todayLevel);
+        note($"donor: level {donorLevel} code '{IslandCatalog.Code(donorLevel)}' (bundle {IslandCatalog.BundleOf(donorLevel)}, today's bundle {IslandCatalog.BundleOf(todayLevel)})");
+        DonorIsland donor = null;
+        yield return DonorIsland.Load(Plugin.Harmony, donorLevel, d => donor = d);
         note($"donor load: {(donor.Ok ? "ok" : "FAILED " + donor.Error)}; bundle {donor.BundleSeconds:F1}s, scene {donor.LoadSeconds:F1}s, " +
              $"working set {donor.WorkingSetBefore / 1048576}{" -> "}{donor.WorkingSetAfter / 1048576} MB, {donor.RootCount} roots; " +
-             $"guard {BiomePicker.Game.DonorGuard.PatchedMethods} methods in {BiomePicker.Game.DonorGuard.PatchMs} ms " +
-             $"({BiomePicker.Game.DonorGuard.FailedMethods} failed)");
-        note("skipped lifecycle calls: " + string.Join(", ", BiomePicker.Game.DonorGuard.Skipped.Select(kv => $"{kv.Key} {kv.Value}")));
+             $"guard {DonorGuard.PatchedMethods} methods in {DonorGuard.PatchMs} ms " +
+             $"({DonorGuard.FailedMethods} failed)");
+        note("skipped lifecycle calls: " + string.Join(", ", DonorGuard.Skipped.Select(kv => $"{kv.Key} {kv.Value}")));
         // The stages above are still logged when the load fails, and the run stops here before
         // touching the donor.
         if (!donor.Ok) yield break;
@@ -95,7 +96,7 @@ internal static class DonorLab
         note("donor light grid " + Describe(donor.Light));
         // Walks only the slots both maps have, so a donor with fewer segments than today, or more,
         // never indexes past either array.
-        for (int i = 0; i < System.Math.Min(map.segments.Length, donor.Map.segments.Length); i++)
+        for (int i = 0; i < Math.Min(map.segments.Length, donor.Map.segments.Length); i++)
         {
             var a = map.segments[i]._segmentCampfire;
             var d = donor.Map.segments[i]._segmentCampfire;
@@ -113,7 +114,7 @@ internal static class DonorLab
         var src = BiomeObject(donorSeg._segmentParent);
         note($"copying donor {donorSeg._biome}: biome object {MapDump.Path(src.transform)}, parent {MapDump.Path(donorSeg._segmentParent.transform)}, campfire {MapDump.Path(donorSeg._segmentCampfire != null ? donorSeg._segmentCampfire.transform : null)}");
 
-        var ids = new BiomePicker.Game.ViewIds();
+        var ids = new ViewIds();
         var sw = System.Diagnostics.Stopwatch.StartNew();
         var copy = donor.Copy(src, ids);
         // Both paths are taken relative to the biome object, so they can be found again under the

@@ -73,8 +73,8 @@ namespace BiomePicker.Dev
             if (lost != null && lost.EndCamp != null)
             {
                 // inside the ruins: from the camp before the city towards the city's own camp
-                var ruins = (Vector3)Game.RoundTable.Rounds[lost.Index - 1].EndCamp.GetComponentInChildren<Campfire>(true).transform.position;
-                var camp = (Vector3)lost.EndCamp.GetComponentInChildren<Campfire>(true).transform.position;
+                var ruins = Game.RoundTable.Rounds[lost.Index - 1].EndCamp.GetComponentInChildren<Campfire>(true).transform.position;
+                var camp = lost.EndCamp.GetComponentInChildren<Campfire>(true).transform.position;
                 var centre = (ruins + camp) / 2f;
                 int shots = 0;
                 // free spots that see something between 12 and 90 m ahead

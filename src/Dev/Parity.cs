@@ -196,7 +196,7 @@ internal static class Parity
         {
             // the dead scout is sent to the Nadir by the game's own routine, with the
             // end of the run held off meanwhile
-            Parity.HoldEndGame = true;
+            HoldEndGame = true;
             me.photonView.RPC("RPCA_Die", RpcTarget.All);
             yield return new WaitForSecondsRealtime(2f);
             check(me.data.dead, $"the scout lies dead before the Nadir: dead {me.data.dead}");
@@ -228,7 +228,7 @@ internal static class Parity
         yield return new WaitForSecondsRealtime(6f);
         check(Vector3.Distance(me.Center, spawn) < 20f && Mathf.Abs(me.Center.y - y0) < 1.5f && !me.data.dead,
               $"the scout stands in the Nadir: {Vector3.Distance(me.Center, spawn):F1} m from its spawn, y {y0:F1} -> {me.Center.y:F1} in 6 s, {Vector3.Distance(me.Center, before):F0} m from the Peak, dead {me.data.dead}");
-        Parity.HoldEndGame = false;
+        HoldEndGame = false;
         var map = Singleton<MapHandler>.Instance;
         check(map.inNadir, $"the game says: in the Nadir {map.inNadir}, segment {map.GetCurrentSegment()}");
         // Only the first five map segments are checked, since the Nadir's own segment must stay
@@ -297,7 +297,7 @@ internal static class Parity
               $"helicopter rope dropped" + (seq != null && seq.ropeInstance != null ? $" at {V(seq.ropeInstance.transform.position)}, {Vector3.Distance(seq.ropeInstance.transform.position, me.Center):F0} m from the scout" : ""));
         t0 = Time.realtimeSinceStartup;
         // the run ends at the end cutscene, unless the scout dies first
-        while (!Character.localCharacter.data.dead && ph != null && !(ph.isPlayingCinematic) && Time.realtimeSinceStartup - t0 < 90f)
+        while (!Character.localCharacter.data.dead && ph != null && !ph.isPlayingCinematic && Time.realtimeSinceStartup - t0 < 90f)
             yield return null;
         check(ph != null && ph.isPlayingCinematic && ph.endCutscene != null && ph.endCutscene.activeInHierarchy,
               $"the run ended in the end cutscene ({Time.realtimeSinceStartup - t0:F0} s after the rope), won {me.refs.stats.won}");
@@ -470,23 +470,23 @@ internal static class Parity
                     // scout are listed.
                     if (near > 150f) continue;
                     int on = go.scriptsToDisable.Count(m => m != null && m.enabled);
-                    ops.Add($"{near:F0}m/r{go.rangeToDisableScripts:F0}:{on}/{go.scriptsToDisable.Count}{(((Behaviour)go).isActiveAndEnabled ? "" : " off")}");
+                    ops.Add($"{near:F0}m/r{go.rangeToDisableScripts:F0}:{on}/{go.scriptsToDisable.Count}{(go.isActiveAndEnabled ? "" : " off")}");
                 }
             Report("trap optimizers within 150 m (distance/range:on/scripts) " + string.Join(" ", ops.OrderBy(x => x)));
             // whether the item optimization manager knows the optimizer of each
             // running shooter
-            var ol = (System.Collections.IList)AccessTools.Field(typeof(ItemOptimizationManager), "GENERIC_LIST").GetValue(null);
+            var ol = (IList)AccessTools.Field(typeof(ItemOptimizationManager), "GENERIC_LIST").GetValue(null);
             var shoots = new List<string>();
             var shooters = s.Unit.GetComponentsInChildren<ArrowShooter>();
             for (int si = 0; si < shooters.Length; si++)
             {
                 var sh = shooters[si];
-                if (!((Behaviour)sh).isActiveAndEnabled) continue;
+                if (!sh.isActiveAndEnabled) continue;
                 // Inactive optimizers are searched too, so a shooter whose optimizer is switched
                 // off still shows it, marked "off".
                 var oo = s.Unit.GetComponentsInChildren<GenericOptimizer>(true).FirstOrDefault(o => o.scriptsToDisable != null && o.scriptsToDisable.Contains(sh));
-                shoots.Add($"{Parity.V(sh.transform.position - s.Lift)} {Vector3.Distance(sh.transform.position, me.Center):F0}m " +
-                    (oo == null ? "no optimizer" : $"optimizer {(ol.Contains(oo) ? "registered" : "NOT registered")}{(((Behaviour)oo).isActiveAndEnabled ? "" : " off")}"));
+                shoots.Add($"{V(sh.transform.position - s.Lift)} {Vector3.Distance(sh.transform.position, me.Center):F0}m " +
+                    (oo == null ? "no optimizer" : $"optimizer {(ol.Contains(oo) ? "registered" : "NOT registered")}{(oo.isActiveAndEnabled ? "" : " off")}"));
             }
             Report("trap shooters running: " + (shoots.Count == 0 ? "none" : string.Join("; ", shoots)));
         }

@@ -17,7 +17,7 @@ internal static class PeakLab
 {
     // MAIN THREAD ONLY.
 
-    public static System.Collections.IEnumerator Run(AutoTestDriver t)
+    public static IEnumerator Run(AutoTestDriver t)
     {
         // Each line goes both to the driver's notes and to the report, so what the driver shows
         // and the file always match.

@@ -252,7 +252,7 @@ internal static class SpawnSources
     /// it.
     /// </summary>
     private static readonly Dictionary<int, string> ByView = new();
-    private static readonly System.Collections.Generic.HashSet<int> Spawned = new();
+    private static readonly HashSet<int> Spawned = new();
     public static readonly List<string> Again = new();
 
     /// <summary>

@@ -77,7 +77,7 @@ sealed class LostCityBiome : ICustomBiome
 
     private static System.Type _runtime;
     private static MethodInfo _takeOver, _forNewCity, _seedFor, _afterInit;
-    private static System.Reflection.MethodInfo _setCurrent;
+    private static MethodInfo _setCurrent;
     private static FieldInfo _conflict, _fogHandler, _fogBase;
     /// <summary>
     /// The _saved and _swapped fields are static, so only one scene load at a time can hold a swap.

@@ -3,8 +3,6 @@ using HarmonyLib;
 using Photon.Pun;
 using UnityEngine;
 
-using Mathf = UnityEngine.Mathf;
-
 namespace BiomePicker.Game;
 
 

@@ -2,8 +2,6 @@ using System.Collections.Generic;
 using Photon.Pun;
 using UnityEngine;
 
-using Quaternion = UnityEngine.Quaternion;
-
 namespace BiomePicker.Game;
 
 
