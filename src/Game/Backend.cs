@@ -129,7 +129,6 @@ sealed class LostCityBiome : ICustomBiome
         // new position.
         Physics.SyncTransforms();
 
-        GameObject cityRoot;
         object city;
         System.IDisposable shore = st.ShoreAtStart();
         try
@@ -175,7 +174,7 @@ sealed class LostCityBiome : ICustomBiome
             today.hasVariant = savedFlag;
         }
 
-        cityRoot = (GameObject)AccessTools.Field(city.GetType(), "Root").GetValue(city);
+        GameObject cityRoot = (GameObject)AccessTools.Field(city.GetType(), "Root").GetValue(city);
 
         // The city is kept under the copy with its world position, then switched off with it until
         // its round is entered.
