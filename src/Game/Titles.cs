@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using Zorro.Core;
-using Object = UnityEngine.Object;
 
 namespace BiomePicker.Game;
 
